@@ -1,0 +1,3 @@
+namespace Solrenor.Server;
+
+public sealed record LocalInfo(string Url, string Token);
