@@ -32,3 +32,14 @@ public enum PolicySort
 	Newest = 1,
 	Distance = 2,
 }
+
+/// <summary>
+/// 공고 목록 정렬.
+/// </summary>
+public enum ProjectSort
+{
+	Match = 0,
+	Newest = 1,
+	Budget = 2,
+	Applicants = 3,
+}

@@ -187,3 +187,6 @@ public static class WorkTopics
         return !string.IsNullOrEmpty(description) && pattern.Matches(description).Count >= 2;
     }
 }
+
+/// <summary>주제 하나 — 키, 표시 이름, 찾을 말.</summary>
+public sealed record WorkTopic(string Key, string Name, IReadOnlyList<string> Terms);

@@ -16,7 +16,7 @@ public sealed record PolicyQuery
     public bool IncludeNationwide { get; init; } = true;
     public bool IncludeClosed { get; init; }
     public bool BookmarkedOnly { get; init; }
-    public PolicySort Sort { get; init; } = PolicySort.DeadlineAsc;
+    public PolicySort Sort { get; init; } = PolicySort.Deadline;
     public int Offset { get; init; } = 0;
     public int Limit { get; init; } = 200;
 }

@@ -1,5 +1,6 @@
 using Solrenor.Contracts;
 using Solrenor.Core.Models;
+using Solrenor.Core.Matching;
 using Solrenor.Core.Sources;
 using Solrenor.Core.Stacks;
 using Solrenor.Core.Storage;

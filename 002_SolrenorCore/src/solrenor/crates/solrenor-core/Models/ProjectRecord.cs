@@ -34,6 +34,9 @@ public sealed class ProjectRecord
     public double MatchScore { get; set; }
     public string MatchedJson { get; set; } = "[]";
     public bool HasDraft { get; set; }
+    /// <summary>채용 사이트의 회사 이름과, 그 사이트에서 회사 정보를 여는 값.</summary>
+    public string? Company { get; set; }
+    public string? CompanyRef { get; set; }
 
     public PlatformId PlatformId => Enum.Parse<PlatformId>(Platform);
     public string[] Skills
