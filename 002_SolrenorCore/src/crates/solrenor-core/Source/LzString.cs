@@ -23,7 +23,7 @@ public static class LzString
 
     private static string Compress(string uncompressed, int bitsPerChar, Func<int, char> getCharFromInt)
     {
-        if (string.IsNullOrEmpty(uncompressed)) return "";
+        if (uncompressed is null) return "";
         var dictionary = new Dictionary<string, int>();
         var dictionaryToCreate = new HashSet<string>();
         string w = "";
