@@ -29,10 +29,11 @@ public sealed class StackMatcher
         return new StackMatch((double)matched.Length / _stacks.Count, matched);
     }
 
+    // 영문 경계와 띄어쓰기 처리는 주제 사전의 것을 그대로 쓰고, 한글 이름에만 더 긴 이름 제외를 붙인다.
     private static string Term(string term)
     {
-        var body = Regex.Escape(term).Replace(@"\ ", @"\s*");
-        if (term.All(c => c < 128)) return $@"(?<![a-z0-9]){body}(?![a-z0-9])";
+        var body = WorkTopics.Term(term);
+        if (term.All(c => c < 128)) return body;
         var longer = TechStackCatalog.All.SelectMany(s => s.Terms)
             .Where(t => t.Length > term.Length && t.StartsWith(term, StringComparison.OrdinalIgnoreCase))
             .Select(t => Regex.Escape(t[term.Length..]).Replace(@"\ ", @"\s*"));

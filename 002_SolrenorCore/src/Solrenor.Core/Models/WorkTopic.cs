@@ -166,7 +166,7 @@ public static class WorkTopics
 
     /// <summary>term 하나 → 단어 사이 공백은 \s* 로 느슨하게 매칭하고, ascii 만으로 된 항목만
     /// 단어 경계로 감싼다(비-ascii 가 섞이면 경계 없이 그대로).</summary>
-    private static string Term(string term)
+    internal static string Term(string term)
     {
         var body = string.Join(@"\s*", term.Split(' ', StringSplitOptions.RemoveEmptyEntries)
                                             .Select(Regex.Escape));
