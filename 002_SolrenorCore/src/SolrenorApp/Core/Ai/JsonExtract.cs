@@ -10,9 +10,12 @@ public static class JsonExtract
     public static JsonObject? FirstObject(string? text)
     {
         if (string.IsNullOrEmpty(text)) return null;
-        for (var start = text.IndexOf('{'); start >= 0; start = text.IndexOf('{', start + 1))
+        // '{'는 UTF-8에서도 한 바이트라 한 번 바꾼 바이트에서 자리를 찾는다.
+        var bytes = System.Text.Encoding.UTF8.GetBytes(text);
+        for (var start = 0; start < bytes.Length; start++)
         {
-            var reader = new Utf8JsonReader(System.Text.Encoding.UTF8.GetBytes(text[start..]),
+            if (bytes[start] != (byte)'{') continue;
+            var reader = new Utf8JsonReader(bytes.AsSpan(start),
                 new JsonReaderOptions { AllowTrailingCommas = true, CommentHandling = JsonCommentHandling.Skip });
             try
             {
