@@ -26,6 +26,10 @@ public class LoginScriptTests
         Assert.Equal("me@x.kr", cfg.GetProperty("user").GetString());
         Assert.Equal("wishket.com", cfg.GetProperty("site")[0].GetString());
         Assert.Equal(1, cfg.GetProperty("submitted").GetInt32());
+        // The script fills a password login on the site's own page: not taken for a provider's page, and within the hosts.
+        var onKmong = Cfg(LoginScript.Step(login, PlatformId.Kmong, new Uri("https://kmong.com/?openLogin=true"), 0, 0));
+        Assert.DoesNotContain(onKmong.GetProperty("providers").EnumerateArray(), p => p.GetString() == "kmong.com");
+        Assert.Contains(onKmong.GetProperty("hosts").EnumerateArray(), h => h.GetString() == "kmong.com");
 
         // A password login is not typed into a provider's page; a Kakao login is, and only there.
         var elsewhere = Cfg(LoginScript.Step(login, PlatformId.Wishket, new Uri("https://accounts.kakao.com/"), 0, 0));
@@ -35,6 +39,7 @@ public class LoginScriptTests
         var onKakao = Cfg(LoginScript.Step(kakao, PlatformId.Kmong, new Uri("https://accounts.kakao.com/login"), 0, 0));
         Assert.Equal(pw, onKakao.GetProperty("password").GetString());
         Assert.Contains(onKakao.GetProperty("providers").EnumerateArray(), p => p.GetString() == "kauth.kakao.com");
+        Assert.Contains(onKakao.GetProperty("hosts").EnumerateArray(), h => h.GetString() == "accounts.kakao.com");
         Assert.Equal("카카오|kakao", onKakao.GetProperty("button").GetString());
         Assert.Equal("", Cfg(LoginScript.Step(kakao, PlatformId.Kmong, new Uri("https://kmong.com/"), 0, 0)).GetProperty("password").GetString());
     }
