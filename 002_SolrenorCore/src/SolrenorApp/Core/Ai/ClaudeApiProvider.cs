@@ -5,9 +5,9 @@ using System.Text.Json.Nodes;
 namespace Solrenor.Core.Ai;
 
 /// <summary>
-/// Claude Messages API. 답 형식은 스키마를 입력으로 받는 도구 하나를 꼭 쓰게 해서 받는다.
+/// Claude Messages API. The answer's shape is had by forcing one tool whose input is the schema.
 /// </summary>
-public sealed class ClaudeApiProvider(string apiKey, string? model, string baseAddress = ClaudeApiProvider.PublicBase, HttpClient? http = null) : IAiProvider
+public sealed class ClaudeApiProvider(string apiKey, string? model, string baseAddress = ClaudeApiProvider.PublicBase) : IAiProvider
 {
     public const string PublicBase = "https://api.anthropic.com";
     public const string DefaultModel = "claude-sonnet-4-5";
@@ -44,12 +44,13 @@ public sealed class ClaudeApiProvider(string apiKey, string? model, string baseA
         string text;
         try
         {
-            using var res = await (http ?? Shared).SendAsync(req, ct);
+            using var res = await Shared.SendAsync(req, ct);
             text = await res.Content.ReadAsStringAsync(ct);
             if (!res.IsSuccessStatusCode)
                 throw new AiUnavailableException($"Claude API 오류 ({(int)res.StatusCode}): {ErrorMessage(text)}");
         }
         catch (HttpRequestException ex) { throw new AiUnavailableException("Claude API에 닿지 못했습니다: " + ex.Message, ex); }
+        catch (OperationCanceledException ex) when (!ct.IsCancellationRequested) { throw new AiUnavailableException("Claude API 응답 시간이 초과되었습니다.", ex); }
 
         try
         {
