@@ -9,5 +9,5 @@ public interface ICompanySource
 
 	string CompanyUrl(string companyRef);
 
-	Task<CompanyInfo?> FetchCompanyAsync(string companyRef, CancellationToken ct);
+	Task<CompanyInfo> FetchCompanyAsync(string companyRef, CancellationToken ct);
 }

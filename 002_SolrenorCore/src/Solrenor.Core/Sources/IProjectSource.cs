@@ -34,7 +34,4 @@ public sealed record SourceQuery(int Page, string? Keyword, bool ItOnly, bool Ex
 
 /// <summary>로그인해야 읽을 수 있는 사이트.</summary>
 public sealed class LoginRequiredException(PlatformId platform)
-    : Exception($"{PlatformInfo.DisplayName(platform)}: 로그인이 필요합니다. 사이트에 로그인한 뒤 다시 수집하세요.")
-{
-    public PlatformId Platform { get; } = platform;
-}
+    : Exception($"{PlatformInfo.DisplayName(platform)}: 로그인이 필요합니다. 사이트에 로그인한 뒤 다시 수집하세요.");
