@@ -3,7 +3,7 @@ using Solrenor.Core.Models;
 
 namespace Solrenor.Core.Sync;
 
-/// <summary>동기화 한 번의 결과.</summary>
+/// <summary>The result of one sync run.</summary>
 public sealed record SyncSummary(
     int Fetched, int Added, IReadOnlyList<string> Errors, DateTimeOffset FinishedAt, IReadOnlyList<ProjectRecord> NewMatches)
 {

@@ -4,7 +4,7 @@ namespace Solrenor.Core.Ai;
 
 public sealed partial class AgentCliAiProvider
 {
-    /// <summary>codex <c>--json</c> 줄이 도구 사용(명령 실행·파일 변경·MCP·웹 검색 등)의 시작이면 그 종류, 아니면 null.</summary>
+    /// <summary>The kind of tool use (a command, a file change, MCP, a web search and so on) a codex <c>--json</c> line starts, or null when it starts none.</summary>
     internal static string? CodexToolUse(string line)
     {
         try

@@ -1,6 +1,6 @@
 namespace Solrenor.Core.Ai;
 
-/// <summary>AI가 실제로 답하는지 짧은 질문 하나로 확인한다.</summary>
+/// <summary>Checks with one short question that the AI really answers.</summary>
 public static class AiDiagnostics
 {
     public static async Task<(bool Ok, string Result)> TestCallAsync(IAiProvider provider, CancellationToken ct = default)

@@ -2,7 +2,7 @@ using Solrenor.Core.Models;
 
 namespace Solrenor.Core.Ai;
 
-/// <summary>설정에서 고른 AI를 만든다. 고른 것을 쓸 수 없으면 null.</summary>
+/// <summary>Makes the AI chosen in the settings, or null when the chosen one can't be used.</summary>
 public static class AiProviderFactory
 {
     public static IAiProvider? Create(AppSettings settings)
@@ -16,7 +16,7 @@ public static class AiProviderFactory
                 if (settings.AgentCli is not { } id || AgentClis.Find(id) is not { Usable: true } cli) return null;
                 var exe = AgentClis.Locate(cli, settings.AgentCliPaths.GetValueOrDefault(id));
                 if (exe is null) return null;
-                // Claude Code는 CLI 목록에도 있지만 답을 받는 방법은 Claude Code 공급자의 것이다.
+                // Claude Code is in the CLI list too, but its answers are had the Claude Code provider's way.
                 return id == "claude"
                     ? new ClaudeCodeCliProvider(exe, settings.AgentCliModel)
                     : new AgentCliAiProvider(cli, exe, settings.AgentCliModel ?? "");
@@ -26,7 +26,7 @@ public static class AiProviderFactory
         }
     }
 
-    /// <summary>환경 변수 ANTHROPIC_API_KEY. 비어 있으면 null.</summary>
+    /// <summary>The ANTHROPIC_API_KEY environment variable, or null when it is empty.</summary>
     public static string? EnvApiKey() =>
         Environment.GetEnvironmentVariable("ANTHROPIC_API_KEY") is { Length: > 0 } key ? key.Trim() : null;
 }

@@ -4,7 +4,7 @@ using System.Text.Json.Nodes;
 namespace Solrenor.Core.Ai;
 
 /// <summary>
-/// 로그인된 Claude Code CLI에 도구를 모두 끈 채로 묻는다. API 키 변수는 지워 CLI 자신의 세션으로 답하게 한다.
+/// Asks the signed-in Claude Code CLI with every tool turned off. The API key variable is removed so the CLI answers with its own session.
 /// </summary>
 public sealed class ClaudeCodeCliProvider(string executable, string? model) : IAiProvider
 {

@@ -3,14 +3,14 @@ using System.Text.Json.Nodes;
 
 namespace Solrenor.Core.Ai;
 
-/// <summary>모델의 글에서 JSON 객체를 꺼낸다 — 앞뒤의 설명이나 코드 블록 표시는 건너뛴다.</summary>
+/// <summary>Takes a JSON object out of a model's text, skipping any prose or code fences around it.</summary>
 public static class JsonExtract
 {
-    /// <summary>글 안의 처음으로 온전한 JSON 객체. 없으면 null.</summary>
+    /// <summary>The first complete JSON object in the text, or null when there is none.</summary>
     public static JsonObject? FirstObject(string? text)
     {
         if (string.IsNullOrEmpty(text)) return null;
-        // '{'는 UTF-8에서도 한 바이트라 한 번 바꾼 바이트에서 자리를 찾는다.
+        // '{' is one byte in UTF-8 too, so its positions are found in bytes encoded once.
         var bytes = System.Text.Encoding.UTF8.GetBytes(text);
         for (var start = 0; start < bytes.Length; start++)
         {

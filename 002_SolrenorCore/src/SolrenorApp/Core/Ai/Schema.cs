@@ -2,7 +2,7 @@ using System.Text.Json.Nodes;
 
 namespace Solrenor.Core.Ai;
 
-/// <summary>답 형식을 적는 JSON 스키마 조각. 객체는 속성을 모두 필수로, 그 밖의 속성은 받지 않는다.</summary>
+/// <summary>Pieces of the JSON schema that describes an answer. Objects require all their properties and allow no others.</summary>
 public static class Schema
 {
     public static JsonObject Object(params (string Name, JsonObject Node)[] properties)
