@@ -18,13 +18,11 @@ public static class AgentCliStub
         s.AgentCliPaths["pi"] = Path;
     }
 
-    /// <summary>No AI: the chosen CLI and Claude Code both point at files that don't exist.</summary>
+    /// <summary>No AI: agent CLIs are chosen, but no CLI is picked (so none on PATH is found).</summary>
     public static void None(AppSettings s)
     {
-        s.ClaudeCliPath = "/nonexistent/claude";
         s.AiProvider = AiProviderKind.AgentCli;
-        s.AgentCli = "pi";
-        s.AgentCliPaths["pi"] = "/nonexistent/pi";
+        s.AgentCli = null;
     }
 
     public static EnvVar Env(string name, string value) => new(name, value);

@@ -41,17 +41,6 @@ public class AiProviderTests
     }
 
     [Fact]
-    public async Task A_cli_answering_without_json_is_unavailable()
-    {
-        var s = new AppSettings();
-        AgentCliStub.Use(s);
-        using var mode = AgentCliStub.Env("STUB_AGENT_MODE", "nojson");
-        var ex = await Assert.ThrowsAsync<AiUnavailableException>(
-            () => AiProviderFactory.Create(s)!.CompleteJsonAsync(Ask("안녕"), default));
-        Assert.Contains("Pi 응답을 해석하지 못했습니다", ex.Message);
-    }
-
-    [Fact]
     public async Task Auto_setup_keeps_the_first_cli_that_answers_once()
     {
         using var dir = new TempDir();

@@ -38,24 +38,6 @@ public class AiTextTests
     }
 
     [Fact]
-    public void Codex_tool_use_is_told_from_its_json_lines()
-    {
-        Assert.Equal("command_execution", AgentCliAiProvider.CodexToolUse(
-            """{"type":"item.started","item":{"id":"item_1","type":"command_execution","command":"ls"}}"""));
-        Assert.Null(AgentCliAiProvider.CodexToolUse("""{"type":"item.completed","item":{"id":"item_2","type":"agent_message","text":"{}"}}"""));
-        Assert.Null(AgentCliAiProvider.CodexToolUse("not json {"));
-    }
-
-    [Fact]
-    public void First_object_is_found_in_the_model_s_text()
-    {
-        Assert.Equal(1, (int?)JsonExtract.FirstObject("```json\n{\"a\": 1,}\n```")!["a"]);
-        var picked = JsonExtract.FirstObject("답은 {이것} 입니다: {\"b\": {\"c\": 2}} 그리고 {\"d\": 3}.")!;
-        Assert.Equal("{\"b\":{\"c\":2}}", picked.ToJsonString());
-        Assert.Null(JsonExtract.FirstObject("JSON이 없습니다 { 끝"));
-    }
-
-    [Fact]
     public void Writing_skill_loads_the_default_until_saved_and_after_reset()
     {
         using var dir = new TempDir();

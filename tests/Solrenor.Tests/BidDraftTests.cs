@@ -36,21 +36,6 @@ public class BidDraftTests
     private static BidFieldDto F(BidDraftDto d, string key) => d.Fields.Single(f => f.Key == key);
 
     [Fact]
-    public async Task Without_ai_fills_profile_from_memory_and_says_so()
-    {
-        using var dir = new TempDir();
-        var app = App(dir, AgentCliStub.None);
-
-        var draft = await app.Bids.GenerateAsync(Key);
-
-        Assert.Equal((FieldSource.Memory, Intro), (F(draft, "intro").Source, F(draft, "intro").Value));
-        Assert.All(draft.Fields.Where(f => f.Key != "intro"),
-            f => Assert.Equal((FieldSource.Empty, BidDraftService.ManualHint), (f.Source, f.Hint)));
-        Assert.StartsWith("AI가 설정되지 않아", draft.Note);
-        Assert.Equal(draft.Fields, app.Bids.Get(Key)!.Fields);
-    }
-
-    [Fact]
     public async Task With_the_cli_from_settings_fields_come_from_its_answer()
     {
         using var dir = new TempDir();

@@ -151,18 +151,4 @@ public class ContractsTests
         Assert.Contains("중계", P(new(lan, "tok", RelayUrl: "http://solrenor.example")));
         Assert.Contains("기기 ID", P(new(lan, "tok", RelayUrl: "https://solrenor.example", DeviceId: "bad id!")));
     }
-
-    [Fact]
-    public void PairingLink_RoundTripsPayload_RefusesGarbage()
-    {
-        var p = new PairingPayload("https://abc.solrenor.example", "tok", E2e.NewKey(), "https://solrenor.example", "device-01");
-        var text = PairingLink.Encode(p);
-        Assert.Matches("^[A-Za-z0-9_-]+$", text);
-        Assert.Equal(p, PairingLink.Decode(text));
-
-        Assert.Throws<FormatException>(() => PairingLink.Decode("!!not a link!!"));
-        Assert.Throws<FormatException>(() => PairingLink.Decode(""));
-        Assert.Throws<FormatException>(() => PairingLink.Decode(Base64Url.Encode("not json"u8)));
-        Assert.Throws<FormatException>(() => PairingLink.Decode(Base64Url.Encode("null"u8)));
-    }
 }

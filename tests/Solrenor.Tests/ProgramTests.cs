@@ -32,7 +32,8 @@ public class ProgramTests
         try
         {
             var lines = new List<string>();
-            while (await program.StandardOutput.ReadLineAsync() is { } line && !line.StartsWith("토큰:"))
+            string? line;
+            while ((line = await program.StandardOutput.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(30))) is not null && !line.StartsWith("토큰:"))
                 lines.Add(line);
             var token = settings.Load().Remote.Token;
             using var client = new HttpClient();
@@ -40,6 +41,7 @@ public class ProgramTests
 
             Assert.Contains($"Solrenor API: http://127.0.0.1:{port}", lines);
             Assert.NotEmpty(token);
+            Assert.Equal($"토큰: {token}", line);
             var status = await client.GetAsync($"http://127.0.0.1:{port}/api/status");
             Assert.Equal(System.Net.HttpStatusCode.OK, status.StatusCode);
         }

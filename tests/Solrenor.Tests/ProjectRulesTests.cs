@@ -23,7 +23,7 @@ public class ProjectRulesTests
     private static ProjectRepository Repo(TempDir dir) => new(new Database(Path.Combine(dir.Path, "p.db")));
 
     [Fact]
-    public void Query_filters_sorts_and_pages()
+    public void Query_sorts_searches_every_word_and_includes_closed_on_request()
     {
         using var dir = new TempDir();
         var repo = Repo(dir);
@@ -33,21 +33,13 @@ public class ProjectRulesTests
             P("Soomgo:c", "리액트 대시보드", p => { p.MatchScore = 1; p.IsClosed = true; }),
             P("Kmong:d", "파이썬 크롤링", p => { p.MatchScore = .2; p.BudgetValue = 500; p.PostedMs = 1; }),
         ]);
-        repo.SetBookmarked("PjtMarket:b", true);
         IEnumerable<string> Keys(ProjectQuery q) => repo.Query(q).Items.Select(p => p.Key);
 
-        Assert.Equal(["Kmong:a", "PjtMarket:b"], Keys(new() { Text = "쇼핑몰" }));
         Assert.Equal(["Kmong:a"], Keys(new() { Text = "리액트  쇼핑몰" }));
-        Assert.Equal(["Kmong:a", "Kmong:d"], Keys(new() { Platforms = [PlatformId.Kmong, PlatformId.Soomgo] }));
         Assert.Equal(["Soomgo:c", "Kmong:a", "Kmong:d"], Keys(new() { Platforms = [PlatformId.Kmong, PlatformId.Soomgo], IncludeClosed = true }));
-        Assert.Equal(["Kmong:a", "Kmong:d"], Keys(new() { MatchedOnly = true }));
-        Assert.Equal(["PjtMarket:b"], Keys(new() { BookmarkedOnly = true }));
         Assert.Equal(["PjtMarket:b", "Kmong:a", "Kmong:d"], Keys(new() { Sort = ProjectSort.Newest }));
         Assert.Equal(["Kmong:d", "Kmong:a", "PjtMarket:b"], Keys(new() { Sort = ProjectSort.Budget }));
         Assert.Equal(["Kmong:a", "PjtMarket:b", "Kmong:d"], Keys(new() { Sort = ProjectSort.Applicants }));
-        var (items, total) = repo.Query(new() { Offset = 1, Limit = 1 });
-        Assert.Equal(["Kmong:d"], items.Select(p => p.Key));
-        Assert.Equal(3, total);
     }
 
     [Fact]

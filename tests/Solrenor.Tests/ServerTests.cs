@@ -9,6 +9,7 @@ using Solrenor.Server;
 namespace Solrenor.Tests;
 
 /// <summary>The program's routes: a host on a free port of 127.0.0.1 over AppServices in a temporary folder.</summary>
+[Collection("agent-cli")]
 public class ServerTests
 {
     private sealed class Api : IAsyncDisposable
@@ -168,16 +169,8 @@ public class ServerTests
     [Fact]
     public async Task DraftAnswers503WhenTheAiFails()
     {
-        using var bin = new TempDir();
-        var cli = Path.Combine(bin.Path, "pi");
-        File.WriteAllText(cli, "#!/bin/sh\ncat >/dev/null\necho 'no json here'\n");
-        File.SetUnixFileMode(cli, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
-        await using var api = await Api.StartAsync(configure: s =>
-        {
-            s.AiProvider = AiProviderKind.AgentCli;
-            s.AgentCli = "pi";
-            s.AgentCliPaths["pi"] = cli;
-        });
+        using var mode = AgentCliStub.Env("STUB_AGENT_MODE", "nojson");
+        await using var api = await Api.StartAsync(configure: AgentCliStub.Use);
         var key = api.Store("1", "쇼핑몰");
 
         var res = await api.Client.PostAsync($"/api/projects/{key}/draft", null);
