@@ -70,6 +70,7 @@ public class LoginScriptTests
     {
         Assert.True(LoginScript.IsSiteHost("kmong.com"));
         Assert.True(LoginScript.IsSiteHost("AUTH.Wishket.com"));
+        Assert.True(LoginScript.IsSiteHost("www.saramin.co.kr"));
         Assert.False(LoginScript.IsSiteHost("notkmong.com"));
         Assert.False(LoginScript.IsSiteHost("kmong.com.evil.io"));
         Assert.False(LoginScript.IsSiteHost(""));

@@ -25,6 +25,11 @@ public static class PlatformInfo
         PlatformId.Kmong => "https://kmong.com/",
         PlatformId.Soomgo => "https://soomgo.com/",
         PlatformId.PjtMarket => "https://pjtmarket.com/apps/projects",
+        PlatformId.Elancer => "https://www.elancer.co.kr/",
+        PlatformId.Freemoa => "https://www.freemoa.net/",
+        PlatformId.Saramin => "https://www.saramin.co.kr/",
+        PlatformId.JobKorea => "https://www.jobkorea.co.kr/",
+        PlatformId.Remember => "https://career.rememberapp.co.kr/",
         _ => "about:blank",
     };
 
