@@ -49,7 +49,8 @@ public sealed class RemoteApiHost : IAsyncDisposable
         web.Use(AuthAsync);
         Map(web);
 
-        await web.StartAsync(ct);
+        try { await web.StartAsync(ct); }
+        catch { await web.DisposeAsync(); throw; }
         _web = web;
         Port = cfg.Port;
         Log.Info($"remote API listening on {(cfg.AllowLan ? "0.0.0.0" : "127.0.0.1")}:{cfg.Port}");
