@@ -62,6 +62,17 @@ public class AiProviderTests
     }
 
     [Fact]
+    public async Task Codex_that_writes_no_answer_file_is_unavailable()
+    {
+        using var dir = new TempDir();
+        var codex = Path.Combine(dir.Path, "codex");
+        File.WriteAllText(codex, "#!/bin/sh\ncat >/dev/null\necho '{\"type\":\"thread.started\",\"thread_id\":\"t1\"}'\n");
+        File.SetUnixFileMode(codex, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+        var provider = new AgentCliAiProvider(AgentClis.Find("codex")!, codex, "");
+        await Assert.ThrowsAsync<AiUnavailableException>(() => provider.CompleteJsonAsync(Ask("안녕"), default));
+    }
+
+    [Fact]
     public async Task Access_refuses_past_the_daily_limit()
     {
         using var dir = new TempDir();

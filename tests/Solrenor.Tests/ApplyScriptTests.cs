@@ -23,6 +23,10 @@ public class ApplyScriptTests
         var freemoa = ApplySites.Find(PlatformId.Freemoa)!;
         Assert.True(freemoa.SendsItself);
         Assert.False(freemoa.CanWithdraw);
+        // Its own submit button is not the sign that it was sent.
+        Assert.DoesNotMatch(freemoa.SuccessText!, "프로젝트 지원 완료하기");
+        Assert.DoesNotMatch(freemoa.AppliedText!, "프로젝트 지원 완료하기");
+        Assert.Matches(freemoa.AppliedText!, "지원 완료");
         Assert.False(ApplySites.Find(PlatformId.Kmong)!.SendsItself);
         Assert.Null(ApplySites.Find(PlatformId.Saramin));
     }

@@ -1,6 +1,7 @@
 using Solrenor.Contracts;
 using Solrenor.Core.Matching;
 using Solrenor.Core.Models;
+using Solrenor.Core.Sources;
 using Solrenor.Core.Storage;
 using Solrenor.Core.Sync;
 
@@ -83,6 +84,14 @@ public class ProjectRulesTests
     }
 
     [Fact]
+    public void ParseWon_adds_the_amount_written_below_eok()
+    {
+        Assert.Equal(150_000_000, TextUtil.ParseWon("예산 1억 5,000만원"));
+        Assert.Equal(120_000_000, TextUtil.ParseWon("1억2천만원 · 6개월"));
+        Assert.Equal(100_000_000, TextUtil.ParseWon("1억~2억"));
+    }
+
+    [Fact]
     public void DuplicateFinder_groups_one_post_across_sites_and_keeps_distinct_ones()
     {
         Assert.Equal(("백엔드 개발자", "서울 강남구"), DuplicateFinder.TitleKeyOf("(주)솔렌 백엔드 개발자 채용 (서울 강남구)", "(주)솔렌"));
@@ -98,7 +107,8 @@ public class ProjectRulesTests
             P("Saramin:2", "(주)다른회사 백엔드 개발자 채용 (서울 강남구)", p => p.Description = "회사: (주)다른회사"),
             P("JobKorea:2", "솔렌 백엔드 개발자 모집", p => { p.Location = "서울 서초구"; p.Description = "회사: 솔렌"; }),
             P("Kmong:w", "웹 개발"), P("PjtMarket:w", "웹 개발"),
-            P("Kmong:l", longTitle, p => p.PostedMs = 6), P("PjtMarket:l", longTitle, p => p.PostedMs = 7),
+            P("Kmong:l", longTitle, p => { p.Location = "서울"; p.PostedMs = 6; }), P("PjtMarket:l", longTitle, p => { p.Location = "서울특별시 마포구"; p.PostedMs = 7; }),
+            P("Saramin:l", longTitle), // no region: not the same post as either
         ]);
 
         Assert.Equal(

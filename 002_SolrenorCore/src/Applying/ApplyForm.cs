@@ -294,9 +294,12 @@ public static class ApplyScript
         const href = a.getAttribute('href') || '';
         return new RegExp('[/=]' + id + '(\\b|/|$)').test(href) || (title.length > 5 && clean(a.innerText).includes(title));
       });
+      // The row ends below the box that holds another project's link (the same address but for its numbers): that box is the list.
+      const shape = a => (a.getAttribute('href') || '').replace(/\d+/g, '0');
+      const others = [...document.querySelectorAll('a')].filter(a => !links.includes(a) && /\d/.test(a.getAttribute('href') || '') && links.some(l => shape(l) === shape(a)));
       for (const link of links) {
         let p = link;
-        for (let i = 0; i < 10 && p; i++, p = p.parentElement) {
+        for (let i = 0; i < 10 && p && !others.some(o => p.contains(o)); i++, p = p.parentElement) {
           const b = buttons(cfg.withdraw, p)[0];
           if (b && !args.press) return out({ s: 'listed', button: textOf(b) });
           if (b) { b.click(); return out({ s: 'clicked', button: textOf(b) }); }

@@ -83,7 +83,7 @@ public sealed class ApplicationService
         var browser = Browser ?? throw new InvalidOperationException("내장 브라우저가 없어 지원서를 준비할 수 없습니다.");
 
         var before = _store.Get(projectKey);
-        if (before?.Status is ApplicationStatus.Submitting or ApplicationStatus.Submitted or ApplicationStatus.Successful or ApplicationStatus.Withdrawing)
+        if (before?.Status is ApplicationStatus.Submitting or ApplicationStatus.Submitted or ApplicationStatus.Unconfirmed or ApplicationStatus.Successful or ApplicationStatus.Withdrawing)
             throw new InvalidOperationException("이미 제출한 지원서입니다.");
 
         var formUrl = site.FormUrl(project);
@@ -264,6 +264,11 @@ public sealed class ApplicationService
             return record.Status == ApplicationStatus.Submitting
                 ? Unconfirmed(record, "제출 결과를 시간 안에 확인하지 못했습니다. 사이트의 지원 내역에서 확인해 주세요.")
                 : Fail(before, "제출 시간이 초과되었습니다.");
+        }
+        catch (OperationCanceledException) when (record.Status == ApplicationStatus.Submitting)
+        {
+            Unconfirmed(record, "제출 중에 중단되었습니다. 사이트의 지원 내역에서 확인해 주세요.");
+            throw;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {
@@ -484,6 +489,12 @@ public sealed class ApplicationService
         catch (OperationCanceledException) when (!ct.IsCancellationRequested)
         {
             return WithdrawFailed(before, "철회 시간이 초과되었습니다. 사이트의 지원 내역에서 확인해 주세요.");
+        }
+        catch (OperationCanceledException)
+        {
+            // 호출한 쪽이 멈췄으면 철회 전 상태로 되돌려 다시 철회할 수 있게 합니다.
+            Save(before);
+            throw;
         }
         catch (Exception ex) when (ex is not OperationCanceledException)
         {

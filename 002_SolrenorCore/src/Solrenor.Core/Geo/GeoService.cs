@@ -97,6 +97,7 @@ public sealed class GeoService
                         point = new GeoPoint(lat, lon, "exact", hit.DisplayName);
                 }
             }
+            else return null; // an error status is not "not found": the address is asked again next time
         }
         finally { _gate.Release(); }
 

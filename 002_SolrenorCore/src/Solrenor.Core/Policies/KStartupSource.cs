@@ -48,7 +48,7 @@ public sealed partial class KStartupSource : IPolicySource
                 var detailHtml = await _http.GetStringAsync(DetailUrl(fresh[i].ExternalId), ct);
                 ApplyDetail(fresh[i], detailHtml, DateTimeOffset.UtcNow);
             }
-            catch (HttpRequestException e)
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !ct.IsCancellationRequested)
             {
                 Log.Warn($"k-startup {fresh[i].ExternalId}: {e.Message}");
             }

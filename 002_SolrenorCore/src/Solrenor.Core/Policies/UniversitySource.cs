@@ -100,7 +100,7 @@ public sealed partial class UniversitySource : IPolicySource {
 
       string html;
       try { html = await GetHtmlAsync(board.ListUrl, ct); }
-      catch (Exception e) when (e is not OperationCanceledException) {
+      catch (Exception e) when (e is not OperationCanceledException || !ct.IsCancellationRequested) {
         LastFetchComplete = false;   // 이 보드는 읽지 못했다
         progress?.Report($"{board.School}: {e.Message}");
         continue;

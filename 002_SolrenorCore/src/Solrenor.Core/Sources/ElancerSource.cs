@@ -17,7 +17,9 @@ public sealed partial class ElancerSource(HttpClient http) : IProjectSource
     const string Base = "https://www.elancer.co.kr";
     public const int PageSize = 20;
     readonly SemaphoreSlim _sitemapGate = new(1, 1);
-    (DateTimeOffset At, List<string> Ids)? _sitemap;
+    // 참조 하나로 둔다 — ListPages 가 잠금 없이 읽어도 반쯤 바뀐 값을 보지 않는다.
+    sealed record Sitemap(DateTimeOffset At, List<string> Ids);
+    Sitemap? _sitemap;
     readonly System.Collections.Concurrent.ConcurrentDictionary<string, (DateTimeOffset At, string Body)> _details = new();
 
     public PlatformId Platform => PlatformId.Elancer;
@@ -61,7 +63,7 @@ public sealed partial class ElancerSource(HttpClient http) : IProjectSource
             using var res = await http.SendAsync(req, ct);
             res.EnsureSuccessStatusCode();
             var ids = ParseSitemap(await res.Content.ReadAsStringAsync(ct));
-            _sitemap = (DateTimeOffset.UtcNow, ids);
+            _sitemap = new(DateTimeOffset.UtcNow, ids);
             // 목록에서 빠진 항목(마감 등)의 상세는 더 이상 새로 받지 않으니 버린다.
             var listed = ids.ToHashSet();
             foreach (var k in _details.Keys.Where(k => !listed.Contains(k)).ToList()) _details.TryRemove(k, out _);

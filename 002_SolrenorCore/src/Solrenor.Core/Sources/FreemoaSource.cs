@@ -207,9 +207,10 @@ public sealed class FreemoaSource(HttpClient http, IBrowserScraper? browser = nu
 
         string js = FullTextScript(start, PreviewLength(preview));
         string detail = DetailUrl(project.ExternalId);
-        return await browser.RunAsync<string>(detail, js, r => r.Contains("text") || r.Contains("guest"), BrowserMode.Hidden, ct) is { } json
-            && JsonDocument.Parse(json).RootElement.TryGetProperty("text", out JsonElement text)
-            && text.GetString()?.Length > 0 ? text.GetString() : null;
+        if (await browser.RunAsync<string>(detail, js, r => r.Contains("text") || r.Contains("guest"), BrowserMode.Hidden, ct) is not { } json)
+            return null;
+        using var doc = JsonDocument.Parse(json);
+        return doc.RootElement.TryGetProperty("text", out JsonElement text) && text.GetString()?.Length > 0 ? text.GetString() : null;
     }
 
     // s41v가 데이터로 답하는지로 로그인 상태를 확인한다.

@@ -66,7 +66,8 @@ public sealed class SoomgoSource(HttpClient http, CookieStore cookies) : IProjec
 			foreach (var keyword in DefaultSearches)
 			{
 				await Task.Delay(400, ct);
-				items.AddRange((await SearchCommunityAsync(keyword, ct)).Items);
+				try { items.AddRange((await SearchCommunityAsync(keyword, ct)).Items); }
+				catch (HttpRequestException ex) { Log.Warn($"soomgo search '{keyword}': {ex.Message}"); }
 			}
 		}
 		return new(items.DistinctBy(p => p.Key).ToList(), hasMore);

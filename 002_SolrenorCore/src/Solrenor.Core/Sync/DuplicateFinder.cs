@@ -135,7 +135,7 @@ public static partial class DuplicateFinder
     private static bool SameRegion(string[] a, string[] b)
     {
         var n = Math.Min(a.Length, b.Length);
-        return !Enumerable.Range(0, n).Any(k => a[k] != b[k]);
+        return n > 0 && !Enumerable.Range(0, n).Any(k => a[k] != b[k]);
     }
 
     /// Normalizes a parsed `회사:` line to a comparison key. Company forms and punctuation are

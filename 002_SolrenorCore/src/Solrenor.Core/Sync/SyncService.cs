@@ -84,6 +84,7 @@ public sealed class SyncService(
                 }
                 catch (OperationCanceledException) when (ct.IsCancellationRequested)
                 {
+                    syncLog.Finish(logId, batch.Count, 0, "취소되었습니다.");
                     throw;
                 }
                 catch (Exception ex)

@@ -49,7 +49,7 @@ public sealed partial class EgbizSource(HttpClient http) : IPolicySource
             {
                 ApplyDetail(fresh[i], await http.GetStringAsync(DetailUrl(fresh[i].ExternalId), ct));
             }
-            catch (HttpRequestException e) { Log.Warn($"egbiz {fresh[i].ExternalId}: {e.Message}"); }
+            catch (Exception e) when (e is HttpRequestException || e is TaskCanceledException && !ct.IsCancellationRequested) { Log.Warn($"egbiz {fresh[i].ExternalId}: {e.Message}"); }
             await Task.Delay(Gap, ct);
         }
         return [.. all.Values];

@@ -89,8 +89,9 @@ public sealed partial class AgentCliAiProvider(AgentCliDef cli, string executabl
                 throw new AiUnavailableException(cli.Name + "가 도구(" + tooled + ")를 쓰려 해서 중단했습니다.");
             var stdoutText = lines.ToString();
             var stderr = await stderrTask;
-            var raw = cli.Id == "codex" && File.Exists(output)
-                ? await File.ReadAllTextAsync(output, ct) : stdoutText;
+            // Codex answers in the output file only: its stdout is the event stream.
+            var raw = cli.Id != "codex" ? stdoutText
+                : File.Exists(output) ? await File.ReadAllTextAsync(output, ct) : "";
             var json = JsonExtract.FirstObject(raw);
             if (json == null)
                 throw new AiUnavailableException(

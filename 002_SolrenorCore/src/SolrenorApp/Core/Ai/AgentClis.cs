@@ -112,10 +112,11 @@ public static class AgentClis
             var line = output.Split('\n').Select(l => l.Trim()).FirstOrDefault(l => l.Length > 0);
             return line == null ? null : line.Length > 60 ? line[..60] : line;
         }
-        catch (Exception ex) when (ex is not OperationCanceledException || !ct.IsCancellationRequested)
+        catch (Exception ex)
         {
             try { if (process != null && !process.HasExited) process.Kill(entireProcessTree: true); }
             catch (InvalidOperationException) { } // exited before the kill reached it
+            if (ex is OperationCanceledException && ct.IsCancellationRequested) throw;
             return null;
         }
         finally { process?.Dispose(); }

@@ -33,7 +33,7 @@ public sealed class KmongSource : IProjectSource
     public async Task<SourcePage> FetchPageAsync(SourceQuery query, CancellationToken ct)
     {
         var url = $"{Base}/api/custom-project/v1/requests?page={query.Page}" +
-                  $"&per_page={(query.Keyword is null ? 100 : 20)}";
+                  $"&per_page={(string.IsNullOrWhiteSpace(query.Keyword) ? 100 : 20)}";
         if (query.ItOnly)
             url += $"&category_list={ItCategoryId}";
         if (!string.IsNullOrWhiteSpace(query.Keyword))

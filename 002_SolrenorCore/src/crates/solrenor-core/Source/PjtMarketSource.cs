@@ -134,7 +134,7 @@ public sealed partial class PjtMarketSource : IProjectSource
     // Line-anchored: the machine log ends every occurrence with a newline, and
     // body text can mention either phrase mid-sentence — only strip what's
     // whole-line in shape.
-    [GeneratedRegex(@"(?m)^상세 본문: [a-z_]+[ \t]*\r?\n?(?:^상세 오류: [^\n]*\n?)?")]
+    [GeneratedRegex(@"(?m)^상세 본문: [a-z_]+[ \t]*\r?(?:\n|$)(?:^상세 오류: [^\n]*\n?)?")]
     private static partial Regex CrawlNoiseRegex();
 
     /// <summary>min~max compensation → a display figure (min for singles/equal pairs).</summary>

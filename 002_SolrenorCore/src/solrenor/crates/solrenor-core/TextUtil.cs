@@ -86,6 +86,9 @@ public static partial class TextUtil
             "천" => 1_000m,
             _ => 1m,
         };
+        // "1억5천만": 억 아래 금액이 바로 뒤에 붙어 온다.
+        var rest = m.NextMatch();
+        if (unit == "억" && rest.Success && rest.Index == m.Index + m.Length) return (long)(n * mul) + (ParseWon(rest.Value) ?? 0);
         return (long)(n * mul);
     }
 
