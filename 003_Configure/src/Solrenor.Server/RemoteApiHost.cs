@@ -20,20 +20,20 @@ namespace Solrenor.Server;
 public sealed class RemoteApiHost : IAsyncDisposable
 {
     private WebApplication? _web;
-    private AppServices ah;
-    private readonly ConcurrentDictionary<IPAddress, (int Count, DateTimeOffset Until)> _failures = new();
+    private AppServices _app;
+    private readonly ConcurrentDictionary<IPAddress, (int Count, DateTimeOffset Since)> _failures = new();
 
     public event Action<string>? OpenOnDesktopRequested;
 
     public bool IsRunning => _web is not null;
     public int Port { get; private set; }
 
-    public RemoteApiHost(AppServices app) => ah = app;
+    public RemoteApiHost(AppServices app) => _app = app;
 
     public async Task StartAsync(CancellationToken ct = default)
     {
         await StopAsync();
-        var cfg = ah.Settings.Load().Remote;
+        var cfg = _app.Settings.Load().Remote;
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();
@@ -80,13 +80,13 @@ public sealed class RemoteApiHost : IAsyncDisposable
         var ip = ctx.Connection.RemoteIpAddress ?? IPAddress.None;
 
         // 総当たり制限: 10 回失敗したら 10 分ロック
-        if (_failures.TryGetValue(ip, out var state) && state.Count >= 10 && DateTimeOffset.UtcNow - state.Until < TimeSpan.FromMinutes(10))
+        if (_failures.TryGetValue(ip, out var state) && state.Count >= 10 && DateTimeOffset.UtcNow - state.Since < TimeSpan.FromMinutes(10))
         {
             ctx.Response.StatusCode = StatusCodes.Status429TooManyRequests;
             return;
         }
 
-        var expected = ah.Settings.Load().Remote.Token;
+        var expected = _app.Settings.Load().Remote.Token;
         var auth = ctx.Request.Headers.Authorization.ToString();
         var provided = auth.StartsWith("Bearer ", StringComparison.Ordinal) ? auth[7..] : "";
 
@@ -94,7 +94,7 @@ public sealed class RemoteApiHost : IAsyncDisposable
         {
             _failures.AddOrUpdate(ip,
                 _ => (1, DateTimeOffset.UtcNow),
-                (_, old) => DateTimeOffset.UtcNow - old.Until > TimeSpan.FromMinutes(10) ? (1, DateTimeOffset.UtcNow) : (old.Count + 1, old.Until));
+                (_, old) => DateTimeOffset.UtcNow - old.Since > TimeSpan.FromMinutes(10) ? (1, DateTimeOffset.UtcNow) : (old.Count + 1, old.Since));
             ctx.Response.StatusCode = StatusCodes.Status401Unauthorized;
             return;
         }
@@ -111,13 +111,13 @@ public sealed class RemoteApiHost : IAsyncDisposable
 
         web.MapGet("/api/status", () =>
         {
-            var s = ah.Settings.Load();
+            var s = _app.Settings.Load();
             return new StatusDto
             {
                 MachineName = Environment.MachineName,
-                LastSync = ah.SyncLog.LastSuccess(),
-                Syncing = ah.Sync.IsRunning,
-                CountsByPlatform = ah.Projects.CountsByPlatform(),
+                LastSync = _app.SyncLog.LastSuccess(),
+                Syncing = _app.Sync.IsRunning,
+                CountsByPlatform = _app.Projects.CountsByPlatform(),
                 SelectedStacks = s.SelectedStacks.ToArray(),
                 AiAvailable = AiProviderFactory.Create(s) is not null,
                 Version = typeof(RemoteApiHost).Assembly.GetName().Version?.ToString() ?? ""
@@ -130,7 +130,7 @@ public sealed class RemoteApiHost : IAsyncDisposable
                 .Select(p => Enum.TryParse<PlatformId>(p, true, out var id) ? id : (PlatformId?)null)
                 .OfType<PlatformId>().ToList();
 
-            var (items, total) = ah.Projects.Query(new ProjectQuery
+            var (items, total) = _app.Projects.Query(new ProjectQuery
             {
                 Text = q,
                 Platforms = platforms,
@@ -146,17 +146,17 @@ public sealed class RemoteApiHost : IAsyncDisposable
 
         web.MapGet("/api/projects/{key}", async (string key, CancellationToken ct) =>
         {
-            var p = ah.Projects.Get(key);
+            var p = _app.Projects.Get(key);
             if (p is null) return Results.NotFound();
-            var desc = await ah.Sync.EnsureDescriptionAsync(p, ct);
-            return Results.Ok(new ProjectDetailDto(p.ToDto(), desc, ah.Bids.Get(key)));
+            var desc = await _app.Sync.EnsureDescriptionAsync(p, ct);
+            return Results.Ok(new ProjectDetailDto(p.ToDto(), desc, _app.Bids.Get(key)));
         });
 
         web.MapPost("/api/projects/{key}/bookmark", (string key, bool? value) =>
         {
-            var p = ah.Projects.Get(key);
+            var p = _app.Projects.Get(key);
             if (p is null) return Results.NotFound();
-            ah.Projects.SetBookmarked(key, value ?? !p.Bookmarked);
+            _app.Projects.SetBookmarked(key, value ?? !p.Bookmarked);
             return Results.Ok(new OkDto(true));
         });
 
@@ -164,7 +164,7 @@ public sealed class RemoteApiHost : IAsyncDisposable
         {
             try
             {
-                var draft = await ah.Bids.GenerateAsync(key, regenerate ?? false, ct);
+                var draft = await _app.Bids.GenerateAsync(key, regenerate ?? false, ct);
                 return Results.Ok(draft);
             }
             catch (KeyNotFoundException) { return Results.NotFound(); }
@@ -175,7 +175,7 @@ public sealed class RemoteApiHost : IAsyncDisposable
         {
             try
             {
-                var (draft, _) = await ah.Bids.SaveAsync(key, body.Fields, ct);
+                var (draft, _) = await _app.Bids.SaveAsync(key, body.Fields, ct);
                 return Results.Ok(draft);
             }
             catch (KeyNotFoundException) { return Results.NotFound(); }
@@ -184,21 +184,21 @@ public sealed class RemoteApiHost : IAsyncDisposable
         // リモート Web からの「デスクトップで開く」リクエスト。
         web.MapPost("/api/projects/{key}/open-on-desktop", (string key) =>
         {
-            if (ah.Projects.Get(key) is null) return Results.NotFound();
+            if (_app.Projects.Get(key) is null) return Results.NotFound();
             OpenOnDesktopRequested?.Invoke(key);
             return Results.Ok(new OkDto(true, "데스크톱에서 입찰 페이지를 열었습니다."));
         });
 
         web.MapPost("/api/sync", () =>
         {
-            if (ah.Sync.IsRunning) return Results.Ok(new OkDto(true, "이미 동기화 중입니다."));
+            if (_app.Sync.IsRunning) return Results.Ok(new OkDto(true, "이미 동기화 중입니다."));
             _ = Task.Run(async () =>
             {
-                try { await ah.Sync.RunAsync(); } catch (Exception ex) { Log.Error("remote-triggered sync failed", ex); }
+                try { await _app.Sync.RunAsync(); } catch (Exception ex) { Log.Error("remote-triggered sync failed", ex); }
             });
             return Results.Ok(new OkDto(true, "동기화를 시작했습니다."));
         });
 
-        web.MapGet("/api/memory", () => ah.Memory.All());
+        web.MapGet("/api/memory", () => _app.Memory.All());
     }
 }
