@@ -3,7 +3,7 @@ namespace Solrenor.Contracts;
 public static class Base64Url
 {
     public static string Encode(ReadOnlySpan<byte> bytes) =>
-        Convert.ToBase64String(bytes, Base64FormattingOptions.None).TrimEnd('=').Replace('+', '-').Replace('/', '_');
+        Convert.ToBase64String(bytes).TrimEnd('=').Replace('+', '-').Replace('/', '_');
 
     public static byte[]? TryDecode(string? text)
     {

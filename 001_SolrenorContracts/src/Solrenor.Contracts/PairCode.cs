@@ -45,7 +45,7 @@ public static class PairCodeV2
     public static (string Iv, string Ciphertext) Seal(byte[] key, string link)
     {
         var sealed_ = E2e.Seal(key, Encoding.UTF8.GetBytes(link), Encoding.UTF8.GetBytes(Aad));
-        return (Base64Url.Encode(sealed_.AsSpan(0, 12)), Base64Url.Encode(sealed_.AsSpan(12)));
+        return (Base64Url.Encode(sealed_.AsSpan(0, E2e.IvBytes)), Base64Url.Encode(sealed_.AsSpan(E2e.IvBytes)));
     }
 
     /// <summary>Null for a wrong code OR a tampered ciphertext — they are indistinguishable, which is the point.</summary>
@@ -53,7 +53,7 @@ public static class PairCodeV2
     {
         var ivBytes = Base64Url.TryDecode(iv);
         var cipherBytes = Base64Url.TryDecode(ciphertext);
-        if (ivBytes is not { Length: 12 } || cipherBytes is null) return null;
+        if (ivBytes is not { Length: E2e.IvBytes } || cipherBytes is null) return null;
 
         var joined = new byte[ivBytes.Length + cipherBytes.Length];
         ivBytes.CopyTo(joined, 0);

@@ -20,4 +20,4 @@ public sealed record PairCodeV2Response(
     string? Ciphertext,
     string? Error,
     string? Code,
-    System.DateTimeOffset? ExpiresAt);
+    DateTimeOffset? ExpiresAt);

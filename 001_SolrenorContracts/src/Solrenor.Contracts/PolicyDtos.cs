@@ -14,7 +14,7 @@ public sealed record PolicyCatalogDto
     public List<string> Regions { get; init; } = new();
     public List<string> PreferredGenres { get; init; } = new();
     public string? MyLocation { get; init; }
-    public System.DateTimeOffset? LastSync { get; init; }
+    public DateTimeOffset? LastSync { get; init; }
     public bool Syncing { get; init; }
 }
 

@@ -49,7 +49,7 @@ public static class UpdateSignature
         }
 
         using var ecdsa = ECDsa.Create();
-        ecdsa.ImportFromPem((publicKeyPem ?? PublicKeyPem).AsSpan());
+        ecdsa.ImportFromPem(publicKeyPem ?? PublicKeyPem);
 
         try
         {
