@@ -6,7 +6,7 @@ using Solrenor.Core.Sources;
 namespace Solrenor.Core.Policies;
 
 /// <summary>
-/// Source 1. https://www.bizinfo.go.kr 기업마당 — 사업 공고.
+/// https://www.bizinfo.go.kr 기업마당 — 사업 공고.
 /// 접수 중인 공고 목록과 본문, 첨부파일을 읽는다.
 /// </summary>
 public sealed partial class BizinfoSource : IPolicySource
@@ -86,14 +86,14 @@ public sealed partial class BizinfoSource : IPolicySource
 
         foreach (var row in doc.QuerySelectorAll("tbody tr"))
         {
-            var c = row.QuerySelectorAll("td").Select(td => PolicyText.Clean(td.TextContent)).ToArray();
+            var cells = row.QuerySelectorAll("td").Select(td => PolicyText.Clean(td.TextContent)).ToArray();
             var a = row.QuerySelector("a[href*='pblancId=']");
-            if (c.Length < 7 || a is null) continue;
+            if (cells.Length < 7 || a is null) continue;
             if (IdRegex().Match(a.GetAttribute("href") ?? "") is not { Success: true } m) continue;
 
             var id = m.Groups[1].Value;
             var title = PolicyText.Clean(a.TextContent);
-            var period = c[3];
+            var period = cells[3];
             var ends = PolicyText.EndOf(period);
             items.Add(new PolicyRecord
             {
@@ -102,13 +102,13 @@ public sealed partial class BizinfoSource : IPolicySource
                 ExternalId = id,
                 Title = title,
                 Url = DetailUrl(id),
-                Category = NullIfEmpty(c[1]),
-                Agency = NullIfEmpty(c[4]),
-                Organizer = NullIfEmpty(c[5]),
-                Region = PolicyRegions.Infer(title, c[4], null),
+                Category = NullIfEmpty(cells[1]),
+                Agency = NullIfEmpty(cells[4]),
+                Organizer = NullIfEmpty(cells[5]),
+                Region = PolicyRegions.Infer(title, cells[4], null),
                 Period = NullIfEmpty(period),
                 EndsOn = ends,
-                PostedMs = Sources.TextUtil.ParseKoreanDate(c[6])?.ToUnixTimeMilliseconds(),
+                PostedMs = TextUtil.ParseKoreanDate(cells[6])?.ToUnixTimeMilliseconds(),
                 FetchedMs = stamp,
                 FirstSeenMs = stamp,
                 IsClosed = PolicyText.IsPast(ends, now),

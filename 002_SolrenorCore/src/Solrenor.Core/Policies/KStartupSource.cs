@@ -7,7 +7,7 @@ using Solrenor.Core.Sources;
 namespace Solrenor.Core.Policies;
 
 /// <summary>
-/// Source 2. https://www.k-startup.go.kr 창업진흥원 — K-Startup 사업공고.
+/// https://www.k-startup.go.kr 창업진흥원 — K-Startup 사업공고.
 ///
 /// 목록은 RSS(`/web/contents/rss/bizpbanc-ongoing.do`)에서 읽고, 새 공고만 상세 페이지에서
 /// 본문·운영기관·신청기간을 채운다.

@@ -79,7 +79,7 @@ public sealed class PolicyRecord
     public int? DaysLeft(DateTimeOffset? now = null)
     {
         if (EndsOn is null || !DateOnly.TryParseExact(EndsOn, "yyyy-MM-dd", out var end)) return null;
-        var at = (now ?? DateTimeOffset.Now).ToOffset(TimeSpan.FromHours(9));
+        var at = (now ?? DateTimeOffset.Now).ToOffset(PolicyText.Kst);
         var today = DateOnly.FromDateTime(at.DateTime);
         return end.DayNumber - today.DayNumber;
     }

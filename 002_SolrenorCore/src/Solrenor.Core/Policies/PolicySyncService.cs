@@ -123,9 +123,9 @@ public sealed partial class PolicySyncService
             // looks like success (zero results) rather than like an error.
             foreach (var source in Collected)
             {
-                var (n, a, error) = await CollectAsync(source, ct);
-                fetched += n;
-                added += a;
+                var (sourceFetched, sourceAdded, error) = await CollectAsync(source, ct);
+                fetched += sourceFetched;
+                added += sourceAdded;
                 if (error is not null) errors.Add(error);
             }
 
@@ -169,9 +169,9 @@ public sealed partial class PolicySyncService
         SetRunning(true);
         try
         {
-            var (n, a, error) = await CollectAsync(source, ct);
+            var (fetched, added, error) = await CollectAsync(source, ct);
             policies.MarkDuplicates();
-            var summary = new PolicySyncSummary(n, a,
+            var summary = new PolicySyncSummary(fetched, added,
                 error is null ? Array.Empty<string>() : new[] { error },
                 DateTimeOffset.Now);
             Completed?.Invoke(summary);

@@ -163,7 +163,7 @@ public sealed partial class SnipSource : IPolicySource
         {
             return null;
         }
-        var sb = new System.Text.StringBuilder();
+        var sb = new StringBuilder();
         foreach (var row in board.QuerySelectorAll(".other-info span"))
         {
             string s = PolicyText.Clean(row.TextContent);

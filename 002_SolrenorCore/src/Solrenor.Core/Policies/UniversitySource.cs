@@ -18,7 +18,7 @@ namespace Solrenor.Core.Policies;
 /// 결과는 PolicyRecord 로 내서 기존 정책 보관함을 그대로 쓴다.
 /// </summary>
 public sealed partial class UniversitySource : IPolicySource {
-  readonly HttpClient aen;
+  readonly HttpClient _http;
 
   public static readonly TimeSpan MaxAge = TimeSpan.FromDays(60);
 
@@ -75,7 +75,7 @@ public sealed partial class UniversitySource : IPolicySource {
       "wr_id=\\d+"),
   ];
 
-  public UniversitySource(HttpClient http) => aen = http;
+  public UniversitySource(HttpClient http) => _http = http;
 
   public PolicySource Source => PolicySource.University;
 
@@ -120,18 +120,18 @@ public sealed partial class UniversitySource : IPolicySource {
   }
 
   async Task<string> GetHtmlAsync(string url, CancellationToken ct) {
-    using var res = await aen.GetAsync(url, ct);
+    using var res = await _http.GetAsync(url, ct);
     res.EnsureSuccessStatusCode();
     var bytes = await res.Content.ReadAsByteArrayAsync(ct);
 
     // 문자셋 — 헤더, 없으면 본문 앞부분, 그래도 모르면 UTF-8 순으로 판단한다.
     var charset = res.Content.Headers.ContentType?.CharSet?.Trim('"');
     if (charset is null) {
-      var m = CharsetRegex().Match(System.Text.Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 2048)));
+      var m = CharsetRegex().Match(Encoding.ASCII.GetString(bytes, 0, Math.Min(bytes.Length, 2048)));
       charset = m.Success ? m.Groups[1].Value : "utf-8";
     }
     try { return Encodings.Get(charset).GetString(bytes); }
-    catch (ArgumentException) { return System.Text.Encoding.UTF8.GetString(bytes); }
+    catch (ArgumentException) { return Encoding.UTF8.GetString(bytes); }
   }
 
   /// <summary>
@@ -176,7 +176,7 @@ public sealed partial class UniversitySource : IPolicySource {
       var region = PolicyRegions.Infer(title, board.Region.Split(' ')[0], board.School);
       found.TryAdd(id, new PolicyRecord {
         Key = PolicyRecord.MakeKey(PolicySource.University, id),
-        Source = "University",
+        Source = nameof(PolicySource.University),
         ExternalId = id,
         Title = title,
         Url = url,
@@ -195,7 +195,7 @@ public sealed partial class UniversitySource : IPolicySource {
     return found.Values.ToList();
   }
 
-  static AngleSharp.Dom.IElement? RowOf(AngleSharp.Dom.IElement a, string title) {
+  static IElement? RowOf(IElement a, string title) {
     var node = a.ParentElement;
     for (var depth = 0; node is not null && depth < 6; depth++, node = node.ParentElement) {
       if (node.TagName is "BODY" or "HTML") return null;
@@ -300,7 +300,7 @@ public sealed partial class UniversitySource : IPolicySource {
     var doc = new HtmlParser().ParseDocument(html);
     foreach (var junk in doc.QuerySelectorAll("script, style, nav, header, footer, noscript").ToList()) junk.Remove();
 
-    AngleSharp.Dom.IElement? body = null;
+    IElement? body = null;
     foreach (var sel in contentSelector is not null ? [contentSelector, .. ContentSelectors] : ContentSelectors) {
       var best = doc.QuerySelectorAll(sel).OrderByDescending(e => e.TextContent.Length).FirstOrDefault();
       if (best is not null && PolicyText.Clean(best.TextContent).Length >= 40) {
@@ -327,25 +327,25 @@ public sealed partial class UniversitySource : IPolicySource {
   // 정규식 — 소스 생성(컴파일 타임, IL2026 경고 없이 트리밍 대응)
   // ────────────────────────────────────────────────────────────
 
-  [System.Text.RegularExpressions.GeneratedRegex("(?<y>20\\d{2}|\\d{2})\\s*[.\\-/년]\\s*(?<m>\\d{1,2})\\s*[.\\-/월]\\s*(?<d>\\d{1,2})(?!\\d)")] private static partial Regex DateRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("(?:마감일?|접수\\s*마감|신청\\s*마감|종료일?)\\s*[:：]?\\s*((?:20)?\\d{2}\\s*[.\\-/년]\\s*\\d{1,2}\\s*[.\\-/월]\\s*\\d{1,2})")] private static partial Regex RowDeadlineRegex();
+  [GeneratedRegex("(?<y>20\\d{2}|\\d{2})\\s*[.\\-/년]\\s*(?<m>\\d{1,2})\\s*[.\\-/월]\\s*(?<d>\\d{1,2})(?!\\d)")] private static partial Regex DateRegex();
+  [GeneratedRegex("(?:마감일?|접수\\s*마감|신청\\s*마감|종료일?)\\s*[:：]?\\s*((?:20)?\\d{2}\\s*[.\\-/년]\\s*\\d{1,2}\\s*[.\\-/월]\\s*\\d{1,2})")] private static partial Regex RowDeadlineRegex();
   /// "04.17"·"05-01"(cnu 의 등록일 형식) — 월.일만 있으면 올해 날짜다.
-  [System.Text.RegularExpressions.GeneratedRegex("(?<![\\d.\\-])(?<m>\\d{2})[.\\-](?<d>\\d{2})(?![\\d.\\-])")] private static partial Regex YearlessDateRegex();
+  [GeneratedRegex("(?<![\\d.\\-])(?<m>\\d{2})[.\\-](?<d>\\d{2})(?![\\d.\\-])")] private static partial Regex YearlessDateRegex();
   /// "14:53" — 오늘 올라온 글.
-  [System.Text.RegularExpressions.GeneratedRegex("(?<![\\d:])([01]\\d|2[0-3]):[0-5]\\d(?![\\d:])")] private static partial Regex TodayTimeRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("~\\s*((?:20)?\\d{2}\\s*[.\\-/]\\s*\\d{1,2}\\s*[.\\-/]\\s*\\d{1,2})")] private static partial Regex FullDeadlineRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("~\\s*(?<m>\\d{1,2})\\s*[./월]\\s*(?<d>\\d{1,2})(?![\\d./])|(?<![\\d./])(?<m>\\d{1,2})\\s*[./월]\\s*(?<d>\\d{1,2})일?\\s*(\\([^)]{1,4}\\)\\s*)?(\\d{1,2}:\\d{2}\\s*)?까지")] private static partial Regex ShortDeadlineRegex();
+  [GeneratedRegex("(?<![\\d:])([01]\\d|2[0-3]):[0-5]\\d(?![\\d:])")] private static partial Regex TodayTimeRegex();
+  [GeneratedRegex("~\\s*((?:20)?\\d{2}\\s*[.\\-/]\\s*\\d{1,2}\\s*[.\\-/]\\s*\\d{1,2})")] private static partial Regex FullDeadlineRegex();
+  [GeneratedRegex("~\\s*(?<m>\\d{1,2})\\s*[./월]\\s*(?<d>\\d{1,2})(?![\\d./])|(?<![\\d./])(?<m>\\d{1,2})\\s*[./월]\\s*(?<d>\\d{1,2})일?\\s*(\\([^)]{1,4}\\)\\s*)?(\\d{1,2}:\\d{2}\\s*)?까지")] private static partial Regex ShortDeadlineRegex();
   /// 이전/다음·페이지 번호 같은 링크 문구.
-  [System.Text.RegularExpressions.GeneratedRegex("^(이전|다음|처음|마지막|더보기|목록|\\d+|[<>«»‹›]+)$|^(공지사항|더 ?보기)")] private static partial Regex NoiseRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("(\\s*(NEW|N|새글|new|첨부파일|파일첨부))+$")] private static partial Regex BadgeRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("['\"]([^'\"]*)['\"]")] private static partial Regex QuotedRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("[?&](wr_id|articleNo|board_key|boardId|nttId|idx|seq|no|bno|uid|num)=(\\d+)", RegexOptions.IgnoreCase)] private static partial Regex IdParamRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("/(\\d{2,})/?$")] private static partial Regex TrailingNumberRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("\\.(hwp|hwpx|pdf|docx?|xlsx?|pptx?|zip)(\\s*\\(.*\\))?(\\s*\\[.*\\])?\\s*$", RegexOptions.IgnoreCase)] private static partial Regex FileNameRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("(\\s*\\([^)]*(KB|MB|byte|[\\d.]\\s*[KMG])[^)]*\\))|(\\s*\\[[^\\]]*(KB|MB)\\])", RegexOptions.IgnoreCase)] private static partial Regex SizeSuffixRegex();
+  [GeneratedRegex("^(이전|다음|처음|마지막|더보기|목록|\\d+|[<>«»‹›]+)$|^(공지사항|더 ?보기)")] private static partial Regex NoiseRegex();
+  [GeneratedRegex("(\\s*(NEW|N|새글|new|첨부파일|파일첨부))+$")] private static partial Regex BadgeRegex();
+  [GeneratedRegex("['\"]([^'\"]*)['\"]")] private static partial Regex QuotedRegex();
+  [GeneratedRegex("[?&](wr_id|articleNo|board_key|boardId|nttId|idx|seq|no|bno|uid|num)=(\\d+)", RegexOptions.IgnoreCase)] private static partial Regex IdParamRegex();
+  [GeneratedRegex("/(\\d{2,})/?$")] private static partial Regex TrailingNumberRegex();
+  [GeneratedRegex("\\.(hwp|hwpx|pdf|docx?|xlsx?|pptx?|zip)(\\s*\\(.*\\))?(\\s*\\[.*\\])?\\s*$", RegexOptions.IgnoreCase)] private static partial Regex FileNameRegex();
+  [GeneratedRegex("(\\s*\\([^)]*(KB|MB|byte|[\\d.]\\s*[KMG])[^)]*\\))|(\\s*\\[[^\\]]*(KB|MB)\\])", RegexOptions.IgnoreCase)] private static partial Regex SizeSuffixRegex();
   /// 이미 마감된 글(제목에 못박은 경우 — cau 의 "모집 마감").
-  [System.Text.RegularExpressions.GeneratedRegex("모집\\s*마감|마감\\s*됨|\\[\\s*(마감|종료)\\s*\\]|\\(\\s*(마감|종료)\\s*\\)|접수\\s*마감|^\\s*(마감|종료)\\s")] private static partial Regex ClosedTitleRegex();
-  [System.Text.RegularExpressions.GeneratedRegex("charset=[\"']?([A-Za-z0-9_\\-]+)", RegexOptions.IgnoreCase)] private static partial Regex CharsetRegex();
+  [GeneratedRegex("모집\\s*마감|마감\\s*됨|\\[\\s*(마감|종료)\\s*\\]|\\(\\s*(마감|종료)\\s*\\)|접수\\s*마감|^\\s*(마감|종료)\\s")] private static partial Regex ClosedTitleRegex();
+  [GeneratedRegex("charset=[\"']?([A-Za-z0-9_\\-]+)", RegexOptions.IgnoreCase)] private static partial Regex CharsetRegex();
 
   /// <summary>LinkPattern 이 없는 보드에서 게시물 링크를 고르는 기본 패턴.</summary>
   const string DefaultLinkPattern = @"wr_id=\d+|articleNo=\d+|board_key=\d+|boardId=\d+|nttId=\d+|[?&](idx|seq|no|bno|uid|num)=\d+|/view[./?]|/\d{2,}/?(\?|$)|artclView";
@@ -353,7 +353,7 @@ public sealed partial class UniversitySource : IPolicySource {
 
 /// 코드 페이지 인코딩 — 사이트가 보내는 "ks_c_5601-1987" 은 euc-kr 로 읽는다.
 internal static class Encodings {
-  static Encodings() => System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
-  public static System.Text.Encoding Get(string name) => System.Text.Encoding.GetEncoding(
+  static Encodings() => Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
+  public static Encoding Get(string name) => Encoding.GetEncoding(
     name.Equals("ks_c_5601-1987", StringComparison.OrdinalIgnoreCase) ? "euc-kr" : name);
 }
