@@ -139,7 +139,7 @@ public sealed partial class JobKoreaSource(HttpClient http) : IProjectSource, IC
 				? strDeadline : deadline is not null ? "상시채용" : null;
 
 			//  2015.01.01(목) 08:03 or 12분 전
-			DateTimeOffset? visited = RelativeTime(Text(tr.QuerySelector("td.odd .time")), now) ?? posted;
+			DateTimeOffset? postedAt = RelativeTime(Text(tr.QuerySelector("td.odd .time")), now) ?? posted;
 
 			StringBuilder description = new($"회사: {company}");
 			KeyedAdd("고용형태", jobTypes);
@@ -167,7 +167,7 @@ public sealed partial class JobKoreaSource(HttpClient http) : IProjectSource, IC
 				Deadline = deadlineText,
 				Location = location,
 				Skills = keywords,
-				PostedMs = visited?.ToUnixTimeMilliseconds(),
+				PostedMs = postedAt?.ToUnixTimeMilliseconds(),
 				FetchedMs = now.ToUnixTimeMilliseconds(),
 				FirstSeenMs = now.ToUnixTimeMilliseconds(),
 				IsClosed = deadline is { } due && due.AddDays(1) <= now,
@@ -205,7 +205,7 @@ public sealed partial class JobKoreaSource(HttpClient http) : IProjectSource, IC
 	public static string? ParseDetailHtml(string html)
 	{
 		IHtmlDocument doc = new HtmlParser().ParseDocument(html);
-		IElement region = (IElement?)doc.QuerySelector("#detail-content")
+		IElement region = doc.QuerySelector("#detail-content")
 						  ?? doc.QuerySelector(".section-content")
 						  ?? doc.Body!;
 		string text = TextUtil.PlainText(region);

@@ -252,11 +252,11 @@ public sealed partial class SaraminSource : IProjectSource, ICompanySource
     /// 구조화 섹션과 상세보기 본문을 합친다. 본문이 이미지뿐이거나 비어 있으면 원문 안내로 대체한다.
     public static string ComposeDescription(string? structured, string? body, string url)
     {
-        var s = string.IsNullOrWhiteSpace(structured) ? "" : structured.Trim();
-        var b = body is { Length: > 0 }
+        var head = string.IsNullOrWhiteSpace(structured) ? "" : structured.Trim();
+        var tail = body is { Length: > 0 }
             ? "[상세요강]\n" + body
             : "[상세요강]\n(본문이 이미지로 되어 있어 텍스트가 없습니다. 원문: " + url + ")";
-        return s.Length == 0 ? b : s + "\n\n" + b;
+        return head.Length == 0 ? tail : head + "\n\n" + tail;
     }
 
     // ---------------- 회사 정보 (HTML 전용) ----------------
@@ -362,23 +362,23 @@ public sealed partial class SaraminSource : IProjectSource, ICompanySource
     internal static string? Deadline(string text, DateTimeOffset now)
     {
         if (text.Length == 0) return null;
-        var kst = now.ToOffset(Kst).Date;
+        var today = now.ToOffset(Kst).Date;
         var m = MonthDayRegex().Match(text);
         if (m.Success)
         {
             int month = int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture);
             int day = int.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture);
-            if (month is < 1 or > 12 || day < 1 || day > DateTime.DaysInMonth(kst.Year, month))
+            if (month is < 1 or > 12 || day < 1 || day > DateTime.DaysInMonth(today.Year, month))
                 return text; // 달력에 없는 날짜(2월 30일 등)는 원문으로 남긴다
-            var date = new DateTime(kst.Year, month, day);
-            if (date < kst.AddMonths(-1)) date = date.AddYears(1);
+            var date = new DateTime(today.Year, month, day);
+            if (date < today.AddMonths(-1)) date = date.AddYears(1);
             return $"마감 {date:yyyy-MM-dd}";
         }
         m = DdayRegex().Match(text);
         if (m.Success)
-            return $"마감 {kst.AddDays(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)):yyyy-MM-dd}";
-        if (text.Contains("오늘마감")) return $"마감 {kst:yyyy-MM-dd}";
-        if (text.Contains("내일마감")) return $"마감 {kst.AddDays(1):yyyy-MM-dd}";
+            return $"마감 {today.AddDays(int.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture)):yyyy-MM-dd}";
+        if (text.Contains("오늘마감")) return $"마감 {today:yyyy-MM-dd}";
+        if (text.Contains("내일마감")) return $"마감 {today.AddDays(1):yyyy-MM-dd}";
         return text; // 알 수 없는 표기는 원문으로 남긴다
     }
 

@@ -109,8 +109,8 @@ public sealed class SoomgoSource(HttpClient http, CookieStore cookies) : IProjec
 			if (id is null || title is null) continue;
 			if (Prop(e, "user") is { } u && Str(u, "isProvider") == "true") continue; // 프로만 모집
 			var info = Prop(e, "serviceInfo");
-			string? ja(string part) => info is { } i && Prop(i, part) is { } j ? Str(j, "name") : null;
-			var c1 = ja("category1"); var c2 = ja("category2"); var c3 = ja("service");
+			string? InfoName(string part) => info is { } i && Prop(i, part) is { } j ? Str(j, "name") : null;
+			var c1 = InfoName("category1"); var c2 = InfoName("category2"); var c3 = InfoName("service");
 			var body = Str(e, "previewText");
 			var tags = Prop(e, "tags") is { ValueKind: JsonValueKind.Array } ta
 				? ta.EnumerateArray().Select(t => Str(t, "name")).OfType<string>().ToList()
