@@ -49,8 +49,8 @@ public sealed partial class ElancerSource(HttpClient http) : IProjectSource
     }
 
     public async Task<string?> FetchDescriptionAsync(ProjectRecord project, CancellationToken ct)
-        => await GetDetailAsync(project.ExternalId, ct) is { } b
-               ? Parse(b).Items.FirstOrDefault()?.Description ?? project.Description
+        => await GetDetailAsync(project.ExternalId, ct) is { } body
+               ? Parse(body).Items.FirstOrDefault()?.Description ?? project.Description
                : project.Description;
 
     private async Task<List<string>> GetIdsAsync(CancellationToken ct)

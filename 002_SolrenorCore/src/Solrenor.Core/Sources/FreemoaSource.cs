@@ -13,9 +13,6 @@ namespace Solrenor.Core.Sources;
 /// </summary>
 public sealed class FreemoaSource(HttpClient http, IBrowserScraper? browser = null) : IProjectSource
 {
-    private HttpClient http = http;
-    private IBrowserScraper? browser = browser;
-
     /// <summary>로그인이 풀렸다고 본 뒤 데이터 요청을 보내지 않는 시간. 다시 로그인하면 곧바로 본다.</summary>
     private static readonly TimeSpan GuestHold = TimeSpan.FromMinutes(30);
     private DateTimeOffset guestUntil;
@@ -111,13 +108,10 @@ public sealed class FreemoaSource(HttpClient http, IBrowserScraper? browser = nu
                 bodyLines.Add($"회사: {company}");
             if (open && Str(item, "txt") is { Length: > 0 } txt)
             {
-                string body2 = TextUtil.Normalize(txt);
-                if (body2.EndsWith("..."))
-                {
-                    string trimmed2 = body2[..^3].TrimEnd();
-                    body2 = trimmed2;
-                }
-                bodyLines.Add(body2);
+                string preview = TextUtil.Normalize(txt);
+                if (preview.EndsWith("..."))
+                    preview = preview[..^3].TrimEnd();
+                bodyLines.Add(preview);
                 bodyLines.Add(PreviewNote);
             }
             else if (!open)
@@ -134,7 +128,7 @@ public sealed class FreemoaSource(HttpClient http, IBrowserScraper? browser = nu
                 Key = ProjectRecord.MakeKey(PlatformId.Freemoa, id),
                 Platform = nameof(PlatformId.Freemoa),
                 ExternalId = id,
-                Title = TextUtil.Clean(Str(item, "title")) is { Length: > 0 } t2 ? t2 : "[제목없음]",
+                Title = TextUtil.Clean(Str(item, "title")) is { Length: > 0 } title ? title : "[제목없음]",
                 Summary = summary,
                 Description = bodyLines.Count == 0 ? null : string.Join("\n\n", bodyLines),
                 Url = DetailUrl(id),
@@ -302,16 +296,16 @@ public sealed class FreemoaSource(HttpClient http, IBrowserScraper? browser = nu
     // 금액은 만원 단위로 온다. 상한이 90000(9억)을 넘으면 상한은 표시하지 않는다.
     private static string? Cost(long? min, long? max, bool monthly)
     {
-        long a = min ?? 0, b = max ?? a;
-        if (a > b && b > 0) (a, b) = (b, a);
+        long low = min ?? 0, high = max ?? low;
+        if (low > high && high > 0) (low, high) = (high, low);
         string Won(long man) => TextUtil.FormatWon(man * 10_000);
 
         string body;
-        if (a == 0 && b == 0) return "협의";
-        else if (a == b) body = Won(a);
-        else if (a == 0) body = "~ " + Won(b);
-        else if (b > 90_000) body = Won(a) + " ~";
-        else body = Won(a).TrimEnd('원') + " ~ " + Won(b);
+        if (low == 0 && high == 0) return "협의";
+        else if (low == high) body = Won(low);
+        else if (low == 0) body = "~ " + Won(high);
+        else if (high > 90_000) body = Won(low) + " ~";
+        else body = Won(low).TrimEnd('원') + " ~ " + Won(high);
         return monthly ? "월 " + body : body;
     }
 

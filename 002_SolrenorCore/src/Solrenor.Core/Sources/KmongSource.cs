@@ -60,7 +60,7 @@ public sealed class KmongSource : IProjectSource
             var id = Str(r, "id");
             if (string.IsNullOrEmpty(id)) continue;
             long? budget = long.TryParse(Str(r, "amount"), out var b) && b > 0 ? b : null;
-            var asked = TextUtil.FirstInt(Str(r, "deadline"));
+            var daysLeft = TextUtil.FirstInt(Str(r, "deadline"));
             var days = TextUtil.FirstInt(Str(r, "days"));
             var status = Str(r, "status");
             var breadcrumb = Str(r, "breadcrumb");
@@ -84,7 +84,7 @@ public sealed class KmongSource : IProjectSource
                 Budget = budget.HasValue ? TextUtil.FormatWon(budget.Value) : "협의",
                 BudgetValue = budget,
                 Duration = days.HasValue ? $"{days}일" : null,
-                Deadline = asked.HasValue ? (asked <= 0 ? "오늘 마감" : $"마감 D-{asked}") : null,
+                Deadline = daysLeft.HasValue ? (daysLeft <= 0 ? "오늘 마감" : $"마감 D-{daysLeft}") : null,
                 Category = breadcrumb,
                 Skills = breadcrumb is null ? [] : breadcrumb.Split('/', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries).Skip(1).ToArray(),
                 FetchedMs = fetched,
@@ -106,7 +106,7 @@ public sealed class KmongSource : IProjectSource
         {
             JsonValueKind.String => v.GetString(),
             JsonValueKind.Number or JsonValueKind.True or JsonValueKind.False => v.GetRawText(),
-            JsonValueKind.Null or JsonValueKind.Undefined => (string?)null,
+            JsonValueKind.Null or JsonValueKind.Undefined => null,
             _ => v.GetRawText(),
         }
         : null;

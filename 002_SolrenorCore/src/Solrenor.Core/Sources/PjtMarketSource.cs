@@ -141,8 +141,8 @@ public sealed partial class PjtMarketSource : IProjectSource
     private static string? CompensationText(JsonElement p)
     {
         if (!p.TryGetProperty("compensation", out var c)) return null;
-        var one = Amount(c);
-        if (one != null) return one;
+        var direct = Amount(c);
+        if (direct != null) return direct;
         // Fixed compensation is wrapped: { offers: [{ minimumAmount, maximumAmount }] }.
         if (c.TryGetProperty("offers", out var offers) && offers.ValueKind == JsonValueKind.Array)
             foreach (var o in offers.EnumerateArray())

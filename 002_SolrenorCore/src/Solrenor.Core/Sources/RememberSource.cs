@@ -89,7 +89,7 @@ public sealed class RememberSource : IProjectSource
     {
         string? id = Str(j, "id");
         if (string.IsNullOrEmpty(id)) return null;
-        long now0 = now.ToUnixTimeMilliseconds();
+        long fetched = now.ToUnixTimeMilliseconds();
 
         var org = Obj(j, "organization");
         string? company = org is { } o ? Str(o, "name") : null;
@@ -130,8 +130,8 @@ public sealed class RememberSource : IProjectSource
             Category = cats.Count > 0 ? string.Join(", ", cats.Select(c => $"{c.L1}/{c.L2}").Distinct()) : null,
             Skills = cats.Select(c => c.L2).Distinct().Where(s => !s.Contains("기타")).ToArray(),
             PostedMs = Date(Str(j, "starts_at"))?.ToUnixTimeMilliseconds(),
-            FetchedMs = now0,
-            FirstSeenMs = now0,
+            FetchedMs = fetched,
+            FirstSeenMs = fetched,
         };
         string? statusName = Str(j, "status");
         r.IsClosed = (statusName is not null && statusName != "published") || (ends is { } d && d < now);
