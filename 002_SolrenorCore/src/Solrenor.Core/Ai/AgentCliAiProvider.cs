@@ -57,18 +57,18 @@ public sealed partial class AgentCliAiProvider(AgentCliDef cli, string executabl
 
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(Timeout);
-            string? tooled = null;
+            string? blockedTool = null;
             var lines = new StringBuilder();
-            var stdout = Task.Run(async () =>
+            var stdoutTask = Task.Run(async () =>
             {
                 while (await process.StandardOutput.ReadLineAsync(timeout.Token) is { } line)
                 {
                     lines.AppendLine(line);
                     if (cli.Id != "codex") continue;
                     // Kill the instant a tool starts.
-                    if (tooled == null && CodexToolUse(line) is { } tool)
+                    if (blockedTool == null && CodexToolUse(line) is { } tool)
                     {
-                        tooled = tool;
+                        blockedTool = tool;
                         try { process.Kill(entireProcessTree: true); } catch (InvalidOperationException) { }
                     }
                 }
@@ -77,7 +77,7 @@ public sealed partial class AgentCliAiProvider(AgentCliDef cli, string executabl
             try
             {
                 await process.WaitForExitAsync(timeout.Token);
-                await stdout;
+                await stdoutTask;
             }
             catch (OperationCanceledException)
             {
@@ -85,8 +85,8 @@ public sealed partial class AgentCliAiProvider(AgentCliDef cli, string executabl
                 if (ct.IsCancellationRequested) throw;
                 throw new AiUnavailableException(cli.Name + " 응답 시간이 초과되었습니다.");
             }
-            if (tooled != null)
-                throw new AiUnavailableException(cli.Name + "가 도구(" + tooled + ")를 쓰려 해서 중단했습니다.");
+            if (blockedTool != null)
+                throw new AiUnavailableException(cli.Name + "가 도구(" + blockedTool + ")를 쓰려 해서 중단했습니다.");
             var stdoutText = lines.ToString();
             var stderr = await stderrTask;
             // Codex answers in the output file only: its stdout is the event stream.

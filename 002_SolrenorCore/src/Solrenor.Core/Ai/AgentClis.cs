@@ -1,5 +1,4 @@
 using System.Diagnostics;
-using System.Linq.Expressions;
 using System.Text;
 
 namespace Solrenor.Core.Ai;

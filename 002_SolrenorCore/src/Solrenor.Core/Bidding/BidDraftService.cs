@@ -208,9 +208,9 @@ public sealed class BidDraftService
         try
         {
             var schema = Schema.Object(("facts", Schema.Array(Schema.Object(
-                ("key", Schema.String(null)),
-                ("label", Schema.String(null)), ("value", Schema.String(null))))));
-            var kv = await provider.CompleteJsonAsync(new AiRequest($$"""
+                ("key", Schema.String()),
+                ("label", Schema.String()), ("value", Schema.String())))));
+            var answer = await provider.CompleteJsonAsync(new AiRequest("""
                 당신은 사용자의 입찰 습관을 기억하는 메모리 관리자입니다.
                 사용자가 AI의 질문에 직접 입력한 값을 보고, 다음 입찰에서도 재사용할 수 있는 일반 규칙/사실만 추출하세요.
                 예: "일 단가 40만원 기준", "최소 견적 200만원", "착수는 계약 후 3일 이내", "계약금 30% 선지급".
@@ -221,7 +221,7 @@ public sealed class BidDraftService
                 schema), ct);
 
             var saved = 0;
-            foreach (var n in kv["facts"]?.AsArray() ?? [])
+            foreach (var n in answer["facts"]?.AsArray() ?? [])
             {
                 if (n is not JsonObject o) continue;
                 var key = o["key"]?.GetValue<string>();
@@ -288,10 +288,10 @@ public sealed class BidDraftService
         var schema = Schema.Object(
             ("fields", Schema.Array(Schema.Object(
                 ("key", Schema.Enum(toAsk.Select(f => f.Key))),
-                ("value", Schema.String(null)),
-                ("decided", Schema.Boolean(null)),
-                ("question", Schema.String(null))))),
-            ("memo", Schema.String(null)));
+                ("value", Schema.String()),
+                ("decided", Schema.Boolean()),
+                ("question", Schema.String())))),
+            ("memo", Schema.String()));
 
         return new AiRequest("""
             당신은 한국 IT 외주 플랫폼(위시켓, 크몽, 숨고, 프로젝트마켓 등)의 입찰 지원서를 사용자 대신 작성하는 비서입니다.

@@ -1,4 +1,3 @@
-using System.Data;
 using Dapper;
 
 namespace Solrenor.Core.Storage;

@@ -87,12 +87,11 @@ public sealed class ProjectRepository
             where.Append(" AND p.match_score > 0");
         if (q.BookmarkedOnly)
             where.Append(" AND p.bookmarked = 1");
-        var platforms = q.Platforms;
-        if (platforms is {Count: > 0})
+        if (q.Platforms is {Count: > 0} platforms)
         {
             // 배열로 넘기면 Dapper가 IN @Platforms를 개수만큼 펼친다.
             where.Append(" AND p.platform IN @Platforms");
-            args.Add("Platforms", q.Platforms.Select(id => id.ToString()).ToArray());
+            args.Add("Platforms", platforms.Select(id => id.ToString()).ToArray());
         }
 
         if (!string.IsNullOrWhiteSpace(q.Text))
@@ -125,13 +124,13 @@ public sealed class ProjectRepository
     public ProjectRecord? Get(string key)
     {
         using var conn = _db.Open();
-        return conn.QueryFirstOrDefault<ProjectRecord>($"SELECT p.*, EXISTS(SELECT 1 FROM drafts d WHERE d.project_key = p.key) AS has_draft FROM projects p WHERE p.key = @key", new { key });
+        return conn.QueryFirstOrDefault<ProjectRecord>($"SELECT {SelectColumns} FROM projects p WHERE p.key = @key", new { key });
     }
 
     public List<ProjectRecord> All()
     {
         using var conn = _db.Open();
-        return conn.Query<ProjectRecord>($"SELECT p.*, EXISTS(SELECT 1 FROM drafts d WHERE d.project_key = p.key) AS has_draft FROM projects p").AsList();
+        return conn.Query<ProjectRecord>($"SELECT {SelectColumns} FROM projects p").AsList();
     }
 
     public void SetDescription(string key, string description)

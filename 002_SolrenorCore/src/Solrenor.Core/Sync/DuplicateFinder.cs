@@ -56,8 +56,8 @@ public static partial class DuplicateFinder
                 Union(item.P.Key, original);
 
         // Two postings cloned from one original name the original as their source_url.
-        foreach (var pair in items.Where(i => i.Source.Length > 0).GroupBy(i => i.Source))
-            foreach (var copy in pair.Skip(1)) Union(pair.First().P.Key, copy.P.Key);
+        foreach (var sameSource in items.Where(i => i.Source.Length > 0).GroupBy(i => i.Source))
+            foreach (var copy in sameSource.Skip(1)) Union(sameSource.First().P.Key, copy.P.Key);
 
         // The long tail: the same company reposting one position. Title + company + a shared region;
         // a title becomes a candidate only when it is real.

@@ -119,7 +119,6 @@ public sealed class SyncService(
                     .Where(p => !known.Contains(p.Key) && p.MatchScore > 0 && !p.IsClosed));
                 syncLog.Finish(logId, batch.Count, result.Added, error);
                 Progress?.Invoke(new SyncProgress($"{name}: {batch.Count}건 확인, 신규 {result.Added}건", source.Platform));
-                error = null;
             }
             var summary = new SyncSummary(fetched, added, errors, DateTimeOffset.Now, newMatches)
             {
