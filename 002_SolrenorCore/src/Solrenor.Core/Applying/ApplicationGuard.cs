@@ -40,9 +40,9 @@ public static partial class ApplicationGuard
         List<string> otherTitles = otherMemory
             .Select(m =>
             {
-                int a = m.Label.LastIndexOf(" · ", StringComparison.Ordinal);
-                int h = m.Label.LastIndexOf(" - ", StringComparison.Ordinal);
-                int cut = Math.Max(a, h);
+                int dot = m.Label.LastIndexOf(" · ", StringComparison.Ordinal);
+                int dash = m.Label.LastIndexOf(" - ", StringComparison.Ordinal);
+                int cut = Math.Max(dot, dash);
                 return cut <= 0 ? "" : m.Label[..cut].Trim();
             })
             .Where(t => t.Length >= 8 && t != project.Title)

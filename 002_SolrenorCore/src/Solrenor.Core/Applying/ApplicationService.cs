@@ -453,9 +453,9 @@ public sealed class ApplicationService
             // 지원 내역이 다 뜰 때까지 잠시 기다립니다.
             await Task.Delay(TimeSpan.FromSeconds(1.5), runCts.Token);
             var listed = await page.RunAsync(ApplyScript.Withdraw(site, project, true), TimeSpan.FromSeconds(3), runCts.Token);
-            var show = ApplyScript.ParsePage(listed);
-            if (show?.State != "clicked")
-                return WithdrawFailed(before, show?.Applied == true
+            var withdraw = ApplyScript.ParsePage(listed);
+            if (withdraw?.State != "clicked")
+                return WithdrawFailed(before, withdraw?.Applied == true
                     ? "지원 내역에 이 프로젝트가 있지만 취소 버튼이 없습니다. 사이트에서 직접 확인해 주세요."
                     : "지원 내역에서 이 프로젝트를 찾지 못했습니다. 사이트에서 직접 확인해 주세요.", page);
 
@@ -540,11 +540,10 @@ public sealed class ApplicationService
         var opened = 0;
         var empty = 0;
         var relogged = false;
-        FormRead read;
         while (true)
         {
             var raw = await page.RunAsync(ApplyScript.Read(site, opened), TimeSpan.Zero, ct);
-            read = ApplyScript.ParseRead(raw) ?? new FormRead("none", [], false, null);
+            var read = ApplyScript.ParseRead(raw) ?? new FormRead("none", [], false, null);
             switch (read.State)
             {
                 case "form":
@@ -687,7 +686,7 @@ public sealed class ApplicationService
 
     private ApplicationRecord Sent(ProjectRecord project, ApplicationRecord record, bool automatic)
     {
-        var s = Save(record with { Status = ApplicationStatus.Submitted, SubmittedAt = DateTimeOffset.Now, Automatic = automatic, Error = null });
+        var sent = Save(record with { Status = ApplicationStatus.Submitted, SubmittedAt = DateTimeOffset.Now, Automatic = automatic, Error = null });
         _bids.MarkSubmitted(project.Key);
         // 글로 쓴 답은 기억에 남깁니다. 기억은 1,500자까지입니다.
         for (var i = 0; i < record.Answers.Count; i++)
@@ -703,8 +702,8 @@ public sealed class ApplicationService
         }
         _memory.TrimHistory(200);
         Log.Info($"application {project.Key} submitted" + (automatic ? " (automatic)" : ""));
-        Notice?.Invoke(s, automatic ? "자동으로 지원했습니다" : "지원했습니다",
+        Notice?.Invoke(sent, automatic ? "자동으로 지원했습니다" : "지원했습니다",
             PlatformInfo.DisplayName(project.PlatformId) + " · " + project.Title, true);
-        return s;
+        return sent;
     }
 }

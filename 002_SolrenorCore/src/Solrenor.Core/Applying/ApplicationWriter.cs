@@ -67,13 +67,13 @@ public static class ApplicationWriter
             untrusted.AppendLine(Untrusted.Block("untrusted_site_form", line.ToString()));
         }
 
-        var schema = Ai.Schema.Object(
-            ("answers", Ai.Schema.Array(Ai.Schema.Object(
-                ("id", Ai.Schema.Enum(controls.Select((_, i) => $"c{i}"))),
-                ("value", Ai.Schema.String()),
-                ("decided", Ai.Schema.Boolean()),
-                ("question", Ai.Schema.String())))),
-            ("memo", Ai.Schema.String()));
+        var schema = Schema.Object(
+            ("answers", Schema.Array(Schema.Object(
+                ("id", Schema.Enum(controls.Select((_, i) => $"c{i}"))),
+                ("value", Schema.String()),
+                ("decided", Schema.Boolean()),
+                ("question", Schema.String())))),
+            ("memo", Schema.String()));
 
         return new(
             $"""

@@ -179,11 +179,11 @@ public static class LoginScript
     /// <summary>The step of the attempt. Reports what it did, or what it found.</summary>
     public static string Step(SiteLogin login, PlatformId site, Uri page, int submitted, int opened, int social = 0)
     {
-        string[] hosts = Models.LoginMethods.All.SelectMany(Models.LoginMethods.ProviderHosts).ToArray();
-        string[] site0 = SiteDomains(site);
+        string[] hosts = LoginMethods.All.SelectMany(LoginMethods.ProviderHosts).ToArray();
+        string[] siteDomains = SiteDomains(site);
         string host = page?.Host ?? "";
-        bool onSite = site0.Any(d => OnDomain(host, d));
-        bool onProvider = Models.LoginMethods.ProviderHosts(login.Method).Contains(host, StringComparer.OrdinalIgnoreCase);
+        bool onSite = siteDomains.Any(d => OnDomain(host, d));
+        bool onProvider = LoginMethods.ProviderHosts(login.Method).Contains(host, StringComparer.OrdinalIgnoreCase);
         // The user's saved login is only put in where it belongs (the site's form for a password login, the provider's for a 간편 로그인).
         bool mine = login.Method == LoginMethod.Password ? onSite : onProvider;
         var cfg = JsonSerializer.Serialize(new
@@ -192,10 +192,10 @@ public static class LoginScript
             user = mine ? login.User : "",
             password = mine ? login.Password : "",
             saved = login.Password.Length > 0,
-            providers = Models.LoginMethods.ProviderHosts(login.Method).ToArray(),
-            site = site0,
-            hosts = login.Method == LoginMethod.Password ? site0 : hosts,
-            button = Models.LoginMethods.ButtonPattern(login.Method),
+            providers = LoginMethods.ProviderHosts(login.Method).ToArray(),
+            site = siteDomains,
+            hosts = login.Method == LoginMethod.Password ? siteDomains : hosts,
+            button = LoginMethods.ButtonPattern(login.Method),
             submitted,
             opened,
             social,

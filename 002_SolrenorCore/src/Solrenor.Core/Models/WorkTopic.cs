@@ -181,7 +181,7 @@ public static class WorkTopics
         if (pattern == null)
             return false;
 
-        if (new[] { title, skills, category, summary }.Any(t => !string.IsNullOrEmpty(t) && pattern.IsMatch(t!)))
+        if (new[] { title, skills, category, summary }.Any(t => !string.IsNullOrEmpty(t) && pattern.IsMatch(t)))
             return true;
 
         return !string.IsNullOrEmpty(description) && pattern.Matches(description).Count >= 2;
