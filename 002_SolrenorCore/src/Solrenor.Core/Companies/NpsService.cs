@@ -119,18 +119,18 @@ public sealed class NpsService {
         if (found.Count == 0) {
             return new NpsMatch(null, 0);
         }
-        var co = Region(c.Address);
-        var work = Region(c.SomeLocation);
+        var companyRegion = Region(c.Address);
+        var postingRegion = Region(c.SomeLocation);
         if (found.Count == 1) {
             var one = found[0];
-            var wp = Region(one.Address);
-            if (co != null && wp != null && co.Value.Do != wp.Value.Do) {
+            var workplaceRegion = Region(one.Address);
+            if (companyRegion != null && workplaceRegion != null && companyRegion.Value.Do != workplaceRegion.Value.Do) {
                 return new NpsMatch(null, 1,
-                    $"이름이 같은 사업장이 다른 지역({wp.Value.Do} {wp.Value.Si})에만 있습니다");
+                    $"이름이 같은 사업장이 다른 지역({workplaceRegion.Value.Do} {workplaceRegion.Value.Si})에만 있습니다");
             }
             return new NpsMatch(one, 1);
         }
-        foreach (var (r, byCompany) in new[] { (co, true), (work, false) }) {
+        foreach (var (r, byCompany) in new[] { (companyRegion, true), (postingRegion, false) }) {
             if (r == null) continue;
             var exact = found.Where(f => Region(f.Address) is { } g
                                          && g.Do == r.Value.Do && g.Si == r.Value.Si).ToList();
@@ -155,9 +155,9 @@ public sealed class NpsService {
     internal static (string Do, string Si)? Region(string? address) {
         if (string.IsNullOrWhiteSpace(address)) return null;
         var parts = address.Split(' ', StringSplitOptions.RemoveEmptyEntries);
-        var full = SidoShort(parts[0]);
-        if (full == null) return null;
-        return (full, parts.Length > 1 ? parts[1] : "");
+        var sido = SidoShort(parts[0]);
+        if (sido == null) return null;
+        return (sido, parts.Length > 1 ? parts[1] : "");
     }
 
     /// <summary>시·도의 이름을 하나로 맞춘다 — '서울특별시'와 '서울시'를 같게 본다.</summary>

@@ -33,8 +33,7 @@ public sealed class GeoService
         CacheRow? cached = Cached(query);
         if (cached?.Point is not null) return cached.Point;
 
-        Gazetteer.Match? local = Gazetteer.Default.Resolve(query);
-        return local?.Point;
+        return Gazetteer.Default.Resolve(query)?.Point;
     }
 
     /// <summary>ต้องยิง Nominatim ไหม — แคชที่หาไม่เจอหมดอายุ หรือ gazetteer ไม่ถึงระดับแขวง</summary>

@@ -41,7 +41,7 @@ public sealed partial class EgbizSource(HttpClient http) : IPolicySource
 
         var fresh = all.Values.Where(i => !known.Contains(i.Key)).ToList();
         // Known rows skip the detail fetch; their region is blanked so the stored one is kept.
-        foreach (var i in all.Values.Where(i => known.Contains(i.Key))) i.Region = null;
+        foreach (var p in all.Values.Where(p => known.Contains(p.Key))) p.Region = null;
         for (int i = 0; i < fresh.Count; i++)
         {
             progress?.Report($"경기기업비서 새 공고 {i + 1}/{fresh.Count} 읽는 중…");
@@ -92,7 +92,7 @@ public sealed partial class EgbizSource(HttpClient http) : IPolicySource
     /// Rows without an id or title are dropped, as are rows whose organizer starts
     /// with 기업마당: those belong to the bizinfo source.
     /// </summary>
-    public static (List<PolicyRecord> Rows, int PageCount) ParseList(string json, DateTimeOffset now)
+    public static (List<PolicyRecord> Rows, int RowCount) ParseList(string json, DateTimeOffset now)
     {
         using var doc = System.Text.Json.JsonDocument.Parse(json);
         var rows = new List<PolicyRecord>();
@@ -107,8 +107,8 @@ public sealed partial class EgbizSource(HttpClient http) : IPolicySource
 
             string? id = Str("bizCyclId");
             string? title = Str("bizNm");
-            string? agency = Str("outsdInstNm");
-            if (id is null || title is null || agency?.StartsWith("기업마당") == true) continue;
+            string? organizer = Str("outsdInstNm");
+            if (id is null || title is null || organizer?.StartsWith("기업마당") == true) continue;
 
             // No period when both dates are absent.
             string? start = Str("aplyBgngDt"), end = Str("aplyEndDt");
@@ -119,7 +119,7 @@ public sealed partial class EgbizSource(HttpClient http) : IPolicySource
                 Key = PolicyRecord.MakeKey(PolicySource.Egbiz, id),
                 Source = nameof(PolicySource.Egbiz), ExternalId = id, Title = title, Url = DetailUrl(id),
                 Category = Str("categoryNm"),
-                Agency = "경기도", Region = PolicyRegions.Infer(title, "경기", agency), Organizer = agency,
+                Agency = "경기도", Region = PolicyRegions.Infer(title, "경기", organizer), Organizer = organizer,
                 Period = period, EndsOn = endsOn,
                 PostedMs = TextUtil.ParseKoreanDate(Str("pbancPstgBgngDt") ?? start)?.ToUnixTimeMilliseconds(),
                 FetchedMs = stamp, FirstSeenMs = stamp,

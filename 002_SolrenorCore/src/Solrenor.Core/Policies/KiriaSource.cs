@@ -60,11 +60,11 @@ public sealed partial class KiriaSource : IPolicySource
             var m = IdRegex().Match(a.GetAttribute("href") ?? "");
             if (!m.Success) continue;
             // 셋째 열이 신청기간, 넷째가 진행상태, 일곱째가 날짜 — 상태가 목록에 붙어 온다.
-            var td = tr.QuerySelectorAll("td").Select(td => PolicyText.Clean(td.TextContent)).ToArray();
-            if (td.Length < 7) continue;
+            var cells = tr.QuerySelectorAll("td").Select(td => PolicyText.Clean(td.TextContent)).ToArray();
+            if (cells.Length < 7) continue;
             var id = m.Groups[1].Value;
             var title = PolicyText.Clean(a.TextContent);
-            var period = td[2];
+            var period = cells[2];
             var endsOn = PolicyText.EndOf(period);
             list.Add(new PolicyRecord
             {
@@ -73,9 +73,9 @@ public sealed partial class KiriaSource : IPolicySource
                 Agency = Agency, Organizer = Agency,
                 Region = PolicyRegions.Infer(title, Agency, null),
                 Period = period.Length == 0 ? null : period, EndsOn = endsOn,
-                PostedMs = TextUtil.ParseKoreanDate(td[6])?.ToUnixTimeMilliseconds(),
+                PostedMs = TextUtil.ParseKoreanDate(cells[6])?.ToUnixTimeMilliseconds(),
                 FetchedMs = fetched, FirstSeenMs = fetched,
-                IsClosed = td[3] == "완료" || PolicyText.IsPast(endsOn, now),
+                IsClosed = cells[3] == "완료" || PolicyText.IsPast(endsOn, now),
             });
         }
         return list;

@@ -30,11 +30,11 @@ public sealed partial class KoccaSource : IPolicySource
         for (var page = 1; page <= MaxPages; page++)
         {
             progress?.Report($"KOCCA {page}쪽 읽는 중…");
-            var (rows, total) = ParseList(await _http.GetStringAsync(ListUrl(page), ct), DateTimeOffset.UtcNow);
+            var (rows, pages) = ParseList(await _http.GetStringAsync(ListUrl(page), ct), DateTimeOffset.UtcNow);
             var before = all.Count;
             foreach (var r in rows) all.TryAdd(r.Key, r);
             // 새 건이 늘지 않거나 마지막 쪽이면 멈춘다.
-            if (all.Count == before || page >= total) break;
+            if (all.Count == before || page >= pages) break;
             await Task.Delay(TimeSpan.FromMilliseconds(500), ct);
         }
         return [.. all.Values];

@@ -15,14 +15,14 @@ namespace Solrenor.Core.Policies;
 // 첫 쪽에 들지 못한 가까운 공고가 빠져 버린다.
 public sealed class PolicyFinder
 {
-    private readonly PolicyRepository pm_Policies;
-    private readonly GeoService pm_Geo;
+    private readonly PolicyRepository _policies;
+    private readonly GeoService _geo;
     private const int DistanceSortLimit = 20000;
 
     public PolicyFinder(PolicyRepository policies, GeoService geo)
     {
-        pm_Policies = policies;
-        pm_Geo = geo;
+        _policies = policies;
+        _geo = geo;
     }
 
     // 한 공고의 장소 ― 자리가 지정되었을 때 정렬과 지도가 쓰는 한 점.
@@ -33,7 +33,7 @@ public sealed class PolicyFinder
         string? wanted = PolicyRegions.SidoOf(p.Region);
 
         GeoPoint? Pinned(string query) =>
-            cache.TryGetValue(query, out GeoPoint? saved) ? saved : cache[query] = pm_Geo.Locate(query);
+            cache.TryGetValue(query, out GeoPoint? saved) ? saved : cache[query] = _geo.Locate(query);
 
         // 1. 본문의 도로명 주소. 모집지역의 시도와 맞는 첫 주소를 쓴다.
         if (PolicyTopics.Matches("space", p.Title, p.Category) && !string.IsNullOrEmpty(p.Description))
@@ -83,13 +83,12 @@ public sealed class PolicyFinder
         // 거리순은 풀어낸 뒤에야 알아본다.
         if (q.Sort == PolicySort.Distance && near is not null)
         {
-            (List<PolicyRecord> rows, int found) = pm_Policies.Query(q with
+            (List<PolicyRecord> candidates, int found) = _policies.Query(q with
             {
                 Sort = PolicySort.Deadline,            // 넉넉한 후보를 마감순으로
                 Offset = 0,
                 Limit = DistanceSortLimit,
             });
-            List<PolicyRecord> candidates = rows;
 
             List<PolicyHit> sorted = candidates
                 .Select(r => { PolicyPlace? pl = PlaceOf(r, cache); return new PolicyHit(r, pl, near is null || pl is null ? null : GeoService.DistanceKm(near, pl.Point)); })
@@ -101,8 +100,8 @@ public sealed class PolicyFinder
         }
 
         // 기준점이 없는 거리순은 마감순으로 대신한다.
-        (List<PolicyRecord> rows2, int total) = pm_Policies.Query(q.Sort == PolicySort.Distance ? q with { Sort = PolicySort.Deadline } : q);
-        return (rows2.Select(r => { PolicyPlace? pl = PlaceOf(r, cache); return new PolicyHit(r, pl, near is null || pl is null ? null : GeoService.DistanceKm(near, pl.Point)); }).ToList(), total);
+        (List<PolicyRecord> rows, int total) = _policies.Query(q.Sort == PolicySort.Distance ? q with { Sort = PolicySort.Deadline } : q);
+        return (rows.Select(r => { PolicyPlace? pl = PlaceOf(r, cache); return new PolicyHit(r, pl, near is null || pl is null ? null : GeoService.DistanceKm(near, pl.Point)); }).ToList(), total);
     }
 }
 

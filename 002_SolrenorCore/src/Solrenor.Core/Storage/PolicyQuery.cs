@@ -17,6 +17,6 @@ public sealed record PolicyQuery
     public bool IncludeClosed { get; init; }
     public bool BookmarkedOnly { get; init; }
     public PolicySort Sort { get; init; } = PolicySort.Deadline;
-    public int Offset { get; init; } = 0;
+    public int Offset { get; init; }
     public int Limit { get; init; } = 200;
 }
